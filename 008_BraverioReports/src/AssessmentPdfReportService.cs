@@ -1,7 +1,8 @@
 using System.Globalization;
-using MigraDoc.DocumentObjectModel;
-using MigraDoc.DocumentObjectModel.Tables;
-using MigraDoc.Rendering;
+using MigraDocCore.DocumentObjectModel;
+using MigraDocCore.DocumentObjectModel.MigraDoc.DocumentObjectModel.Shapes;
+using MigraDocCore.DocumentObjectModel.Tables;
+using MigraDocCore.Rendering;
 using Braverio.Core;
 
 namespace Braverio.Reports;
@@ -9,12 +10,18 @@ namespace Braverio.Reports;
 public sealed class AssessmentPdfReportService
 {
     private static readonly CultureInfo Ru = CultureInfo.GetCultureInfo("ru-RU");
-    private static readonly Color Navy = Color.FromRgb(18, 39, 68);
-    private static readonly Color Blue = Color.FromRgb(40, 119, 231);
-    private static readonly Color Muted = Color.FromRgb(83, 105, 133);
-    private static readonly Color Pale = Color.FromRgb(239, 245, 252);
-    private static readonly Color Green = Color.FromRgb(30, 142, 73);
-    private static readonly Color WarningBackground = Color.FromRgb(255, 246, 226);
+    private static readonly Color Navy = new Color(18, 39, 68);
+    private static readonly Color Blue = new Color(40, 119, 231);
+    private static readonly Color Muted = new Color(83, 105, 133);
+    private static readonly Color Pale = new Color(239, 245, 252);
+    private static readonly Color Green = new Color(30, 142, 73);
+    private static readonly Color WarningBackground = new Color(255, 246, 226);
+
+    static AssessmentPdfReportService()
+    {
+        // Photos are read through ImageSharp; the image source is set once for the process.
+        ImageSource.ImageSourceImpl ??= new PdfSharpCore.Utils.ImageSharpImageSource<SixLabors.ImageSharp.PixelFormats.Rgba32>();
+    }
 
     public string Generate(Assessment assessment, ValuationResultSnapshot? result,
         string preparedBy, string outputPath)
@@ -173,7 +180,7 @@ public sealed class AssessmentPdfReportService
             "Отчёт сформирован Компас оценка сравнительным подходом. Объявления Авито и ЦИАН нормализованы в единую модель, дубли объединены, несопоставимые объекты исключены фильтром. Итог основан на медиане скорректированной удельной стоимости выбранных аналогов.");
         AddParagraph(section, null, "Результат является автоматизированным предварительным расчётом и требует профессиональной проверки оценщиком перед официальным использованием.");
 
-        var renderer = new PdfDocumentRenderer { Document = document };
+        var renderer = new PdfDocumentRenderer(true) { Document = document };
         renderer.RenderDocument();
         // Title and author are set on the rendered PdfDocument after rendering, so they are
         // written into the saved file's metadata. A null preparedBy falls back to the product name
@@ -192,7 +199,7 @@ public sealed class AssessmentPdfReportService
                 Subject = "Автоматизированная оценка недвижимости", Author = "Компас оценка" }
         };
         var normal = document.Styles["Normal"]!;
-        normal.Font.Name = "Segoe UI";
+        normal.Font.Name = OperatingSystem.IsWindows() ? "Segoe UI" : "DejaVu Sans";
         normal.Font.Size = 9.5;
         normal.Font.Color = Navy;
         normal.ParagraphFormat.SpaceAfter = Unit.FromPoint(3);
@@ -275,7 +282,7 @@ public sealed class AssessmentPdfReportService
     private static void AddPairs(Section section, params (string Caption, string Value)[] values)
     {
         var table = section.AddTable();
-        table.Borders.Bottom.Color = Color.FromRgb(201, 215, 232);
+        table.Borders.Bottom.Color = new Color(201, 215, 232);
         table.Borders.Bottom.Width = Unit.FromPoint(.4);
         table.AddColumn(Unit.FromCentimeter(5.3)); table.AddColumn(Unit.FromCentimeter(12.1));
         foreach (var pair in values)
@@ -333,7 +340,7 @@ public sealed class AssessmentPdfReportService
     private static void AddTable(Section section, string[] headers, IEnumerable<string[]> values, double[] widths)
     {
         var table = section.AddTable();
-        table.Borders.Color = Color.FromRgb(201, 215, 232);
+        table.Borders.Color = new Color(201, 215, 232);
         table.Borders.Width = Unit.FromPoint(.35);
         foreach (var width in widths) { table.AddColumn(Unit.FromCentimeter(width)); }
         var header = table.AddRow();
@@ -378,7 +385,7 @@ public sealed class AssessmentPdfReportService
                 // file name caption is added in both cases.
                 try
                 {
-                    var image = row.Cells[j].AddImage(photo.StoredPath);
+                    var image = row.Cells[j].AddImage(ImageSource.FromFile(photo.StoredPath));
                     image.LockAspectRatio = true;
                     // Aspect ratio is locked, so setting only the width scales the height; 7.7 cm
                     // leaves margin inside the 8.5 cm column.

@@ -17,7 +17,7 @@ public sealed class AutomaticComparableSearchService
     /// Null providers and a null sequence are tolerated and reduced to the non-null entries.
     /// </summary>
     public AutomaticComparableSearchService(IEnumerable<IMarketDataProvider> providers, AutomaticSearchOptions? options = null) { this.providers = (providers ?? Enumerable.Empty<IMarketDataProvider>()).Where(x => x is not null).ToList(); this.options = options ?? new AutomaticSearchOptions(); }
-    public async Task<AutomaticValuationResult> EvaluateAsync(Assessment subject, IEnumerable<MarketProperty>? historical, IProgress<AutomaticSearchProgress>? progress, CancellationToken cancellationToken)
+    public async Task<AutomaticValuationResult> EvaluateAsync(Assessment subject, IEnumerable<MarketProperty>? historical, IProgress<AutomaticSearchProgress>? progress = null, CancellationToken cancellationToken = default)
     {
         if (subject is null) throw new ArgumentNullException(nameof(subject));
         if (string.IsNullOrWhiteSpace(subject.PropertyType)) throw new InvalidOperationException("Укажите тип объекта оценки.");

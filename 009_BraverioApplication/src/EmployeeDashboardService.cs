@@ -8,12 +8,12 @@ namespace Braverio.Application;
 
 public interface IEmployeeDashboardService
 {
-    Task<DashboardSnapshot> LoadAsync(User user, CancellationToken cancellationToken);
-    Task<IList<TeamMemberSnapshot>> LoadTeamAsync(CancellationToken cancellationToken);
+    Task<DashboardSnapshot> LoadAsync(User user, CancellationToken cancellationToken = default);
+    Task<IList<TeamMemberSnapshot>> LoadTeamAsync(CancellationToken cancellationToken = default);
     /// <summary>
     /// Removes the task tied to the given assessment on behalf of the given user.
     /// </summary>
-    Task DeleteTaskAsync(string assessmentId, User user, CancellationToken cancellationToken);
+    Task DeleteTaskAsync(string assessmentId, User user, CancellationToken cancellationToken = default);
 }
 
 public interface IEmployeeEffectivenessService

@@ -141,7 +141,7 @@ namespace Braverio.Application
 
 		private static bool IsCurrentEmployee(User user)
 		{
-			return user != null && !string.IsNullOrWhiteSpace(user.Id) && user.Status != UserStatus.Archived && user.Status != UserStatus.Deleted;
+			return user != null && !string.IsNullOrWhiteSpace(user.Id) && user.Status != UserStatus.Dismissed;
 		}
 
 		private int CountObjects(ValuationCase item)

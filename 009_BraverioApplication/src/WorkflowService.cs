@@ -68,7 +68,7 @@ public sealed class WorkflowService : IWorkflowService
         // A null case is passed to the completeness check rather than rejected here.
         var check = CheckCompleteness(value);
         if (!check.IsComplete) throw new InvalidOperationException(check.Summary);
-        value.Status = ValuationWorkflowStatus.OnReview;
+        value.Status = ValuationWorkflowStatus.UnderReview;
         cases.SaveCase(value, actorUserId, actorName, "Передано на проверку", "Карточка комплектна");
     }
 

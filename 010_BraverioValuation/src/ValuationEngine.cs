@@ -41,16 +41,19 @@ public sealed class ValuationEngine
         // at least max(3, half the comparables) have an area; e.g. 7 comparables need 3 areas, 10
         // need 5. Otherwise the weighted median of whole prices is used. Either result is rounded
         // to 10,000.
-        long marketValue = RoundTenThousand(subjectArea > 0 && sqmValues.Count >= Math.Max(3, included.Count / 2)
+        bool perSquareMeter = subjectArea > 0 && sqmValues.Count >= Math.Max(3, included.Count / 2);
+        long marketValue = RoundTenThousand(perSquareMeter
             ? Percentile(sqmValues, .5) * subjectArea
             : WeightedMedian(included));
 
         var values = included.Select(x => x.AdjustedPrice).OrderBy(x => x).ToList();
         // Bounds are order statistics at the 15th and 85th percentile positions, floored and
         // ceiled; with 5 values the indexes are floor(0.6)=0 and ceil(3.4)=4, so small sets give
-        // the full min–max range.
-        long lower = values[Math.Max(0, (int)Math.Floor((values.Count - 1) * .15))];
-        long upper = values[Math.Min(values.Count - 1, (int)Math.Ceiling((values.Count - 1) * .85))];
+        // the full min–max range. They are taken on the same basis as the value: adjusted price
+        // per m² times the subject area when the value was computed that way.
+        var basis = perSquareMeter ? sqmValues.Select(x => (long)Math.Round(x * subjectArea)).ToList() : values;
+        long lower = basis[Math.Max(0, (int)Math.Floor((basis.Count - 1) * .15))];
+        long upper = basis[Math.Min(basis.Count - 1, (int)Math.Ceiling((basis.Count - 1) * .85))];
         double mean = values.Average(x => (double)x);
         // Coefficient of variation (population standard deviation over mean); a non-positive mean
         // counts as maximal spread 1.
@@ -203,12 +206,13 @@ public sealed class ValuationEngine
     private static int ConditionRank(string value)
     {
         var text = (value ?? "").ToLowerInvariant();
-        // Checks run from best to worst, so text containing both "хорош" and "ремонт" ranks 3 and
-        // "без ремонт" is caught by the earlier "ремонт" rule; unrecognized text ranks 2.
+        // Needs-repair text is checked first, so "Требует ремонта" and "без ремонта" rank 1
+        // before the "ремонт" rule can rank them 3; the rest run from best to worst, and
+        // unrecognized text ranks 2.
+        if (text.Contains("треб") || text.Contains("без ремонт") || text.Contains("чернов")) return 1;
         if (text.Contains("дизайн") || text.Contains("евро") || text.Contains("отлич")) return 4;
         if (text.Contains("хорош") || text.Contains("соврем") || text.Contains("ремонт")) return 3;
         if (text.Contains("сред") || text.Contains("жил")) return 2;
-        if (text.Contains("треб") || text.Contains("без ремонт") || text.Contains("чернов")) return 1;
         return 2;
     }
 
