@@ -57,6 +57,8 @@ public sealed class WorkflowService : IWorkflowService
         if (value.Status != ValuationWorkflowStatus.Assigned)
             throw new InvalidOperationException("Заявка должна находиться в статусе «Назначена».");
         value.AcceptedAt = DateTime.Now;
+        // The appraiser who accepts the case inspects the object unless an inspector is set.
+        if (string.IsNullOrWhiteSpace(value.InspectorUserId)) value.InspectorUserId = value.AssignedTo;
         value.Status = ValuationWorkflowStatus.InProgress;
         // This action text contains the stems that the effectiveness calculator uses to detect
         // acceptance from the log.
