@@ -13,9 +13,9 @@ namespace BraveRio.Desktop;
 /// <summary>Клиент сервера Braverio.</summary>
 internal sealed class BraverioServerClient
 {
-    private static readonly HttpClient Client = CreateClient();
+    internal static readonly HttpClient Client = CreateClient();
 
-    private static readonly JsonSerializerOptions JsonOptions = new()
+    internal static readonly JsonSerializerOptions JsonOptions = new()
     {
         PropertyNameCaseInsensitive = true,
         PreferredObjectCreationHandling = JsonObjectCreationHandling.Populate
@@ -252,7 +252,7 @@ internal sealed class BraverioServerClient
 
     public async Task<ServerClientConfiguration> GetClientConfigurationAsync(
         BraverioServerCredentials credentials,
-        CancellationToken cancellationToken)
+        CancellationToken cancellationToken = default)
     {
         using var request = Authorized(
             HttpMethod.Get,
@@ -755,7 +755,7 @@ internal sealed class BraverioServerClient
         await EnsureSuccessAsync(response, cancellationToken).ConfigureAwait(false);
     }
 
-    private static HttpRequestMessage Authorized(
+    internal static HttpRequestMessage Authorized(
         HttpMethod method,
         BraverioServerCredentials credentials,
         string path)
@@ -776,7 +776,7 @@ internal sealed class BraverioServerClient
         };
     }
 
-    private static async Task EnsureSuccessAsync(
+    internal static async Task EnsureSuccessAsync(
         HttpResponseMessage response,
         CancellationToken cancellationToken)
     {

@@ -171,7 +171,7 @@ namespace BraveRio.Desktop
                 .GetName().Version ?? new Version(3,4,2);
             string build=$"{version.Major}.{version.Minor}.{Math.Max(0,version.Build)}";
             string mode=ThemeManager.IsContrast?"Контрастный":"Стандартный";
-            string serverUrl=BraverioConfiguration.Current.Server?.BaseUrl
+            string serverUrl=WindowsDpapiBraverioServerCredentialStore.ConfiguredUrl
                 ?? "корпоративный сервер не указан";
 
             AppDialogWindow.ShowMessage(
@@ -317,7 +317,7 @@ namespace BraveRio.Desktop
                 AccessKeyButtonText.Text="Проверка ключа…";
 
                 BraverioAccessKeyFile loaded=BraverioAccessKeyFile.Load(selected);
-                string serverBaseUrl=WindowsDpapiBraverioServerCredentialStore.NormalizeUrl(BraverioConfiguration.Current.Server?.BaseUrl);
+                string serverBaseUrl=WindowsDpapiBraverioServerCredentialStore.NormalizeUrl(WindowsDpapiBraverioServerCredentialStore.ConfiguredUrl);
                 // A key issued for another server is rejected before any network call, comparing
                 // normalised URLs without regard to case.
                 if(!string.Equals(serverBaseUrl,loaded.ServerBaseUrl,StringComparison.OrdinalIgnoreCase))
@@ -441,9 +441,7 @@ namespace BraveRio.Desktop
             LoginButton.Content="Подключение…";
             try
             {
-                string serverBaseUrl=BraverioConfiguration.Current.Server==null
-                    ? null
-                    : BraverioConfiguration.Current.Server.BaseUrl;
+                string serverBaseUrl=WindowsDpapiBraverioServerCredentialStore.ConfiguredUrl;
 
                 // After 12 seconds the call is cancelled and the OperationCanceledException
                 // handler tries offline sign-in instead.

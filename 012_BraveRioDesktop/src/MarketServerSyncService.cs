@@ -241,11 +241,11 @@ internal sealed class MarketSyncState
 internal sealed class MarketSyncStateStore
 {
     private readonly string path;
-    public MarketSyncStateStore(string server, string user)
+    public MarketSyncStateStore(string server, string user, string kind = "market")
     {
         string identity = server + "|" + user;
         string hash = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(identity))).Substring(0, 24);
-        path = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "BraveRio", "Sync", $"market-{hash}.json");
+        path = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "BraveRio", "Sync", $"{kind}-{hash}.json");
     }
     /// <summary>
     /// A missing, unreadable or malformed file yields empty state, which forces an upload on the
