@@ -30,7 +30,7 @@ internal static class AutomaticValuationSmoke
             Latitude = 55.75,
             Longitude = 37.62,
             Description = "Жилой дом с участком",
-            Land = { AreaSotka = 18, Gas = TriState.SellerPaid, Electricity = TriState.SellerPaid, Water = TriState.SellerPaid, Sewerage = TriState.SellerPaid }
+            Land = { AreaSotka = 18, Gas = TriState.Yes, Electricity = TriState.Yes, Water = TriState.Yes, Sewerage = TriState.Yes }
         };
         subject.Characteristics["Rooms"] = "5";
         subject.Characteristics["Condition"] = "Хорошее";
@@ -60,8 +60,8 @@ internal static class AutomaticValuationSmoke
                     Longitude = 37.62 + (i / 4) * .018,
                     PublishedAt = DateTime.Today.AddDays(-i),
                     Description = "Магистральный газ подведен в дом. Центральное водоснабжение, септик. Электричество 15 кВт. Хороший ремонт, гараж.",
-                    Condition = "Хорошее", Gas = TriState.SellerPaid, Electricity = TriState.SellerPaid,
-                    Water = TriState.SellerPaid, Sewerage = TriState.SellerPaid
+                    Condition = "Хорошее", Gas = TriState.Yes, Electricity = TriState.Yes,
+                    Water = TriState.Yes, Sewerage = TriState.Yes
                 });
             }
             // Copies every field of offers[0] except Source, SourceId, Url and PublishedAt, so it
@@ -72,8 +72,8 @@ internal static class AutomaticValuationSmoke
                 Title = offers[0].Title, PropertyType = offers[0].PropertyType, Address = offers[0].Address, Area = offers[0].Area,
                 LandAreaSotka = offers[0].LandAreaSotka, Rooms = offers[0].Rooms, OfferPrice = offers[0].OfferPrice,
                 Latitude = offers[0].Latitude, Longitude = offers[0].Longitude,
-                Description = offers[0].Description, Condition = offers[0].Condition, Gas = TriState.SellerPaid,
-                Electricity = TriState.SellerPaid, Water = TriState.SellerPaid, Sewerage = TriState.SellerPaid
+                Description = offers[0].Description, Condition = offers[0].Condition, Gas = TriState.Yes,
+                Electricity = TriState.Yes, Water = TriState.Yes, Sewerage = TriState.Yes
             };
             var avito = offers.Where(x => x.Source == "Авито").ToList();
             // The duplicate goes only to the second provider, so that provider returns five offers
@@ -97,7 +97,7 @@ internal static class AutomaticValuationSmoke
             // electricity, record evidence for gas, and store the power as "15".
             var deterministic = new MarketProperty { Title = "Дом", Description = "Магистральный газ подведен в дом, электричество 15 кВт, есть баня и гараж." };
             new PropertyTextExtractor().Enrich(deterministic);
-            if (deterministic.Gas != TriState.SellerPaid || deterministic.Electricity != TriState.SellerPaid ||
+            if (deterministic.Gas != TriState.Yes || deterministic.Electricity != TriState.Yes ||
                 !deterministic.ExtraProperties.ContainsKey("Evidence.Gas") ||
                 deterministic.ExtraProperties["PowerKw"] != "15")
                 throw new InvalidOperationException("Не пройдена проверка извлечения характеристик из текста объявления.");
@@ -136,7 +136,7 @@ internal static class AutomaticValuationSmoke
                 Number = subject.Number,
                 Address = subject.Address,
                 PropertyType = subject.PropertyType,
-                Status = ValuationWorkflowStatus.Inspection,
+                Status = ValuationWorkflowStatus.InProgress,
                 CreatedBy = userId,
                 AssignedTo = userId,
                 InspectorUserId = userId,
@@ -158,7 +158,7 @@ internal static class AutomaticValuationSmoke
             cases.AddDocument(new CaseDocument
             {
                 ValuationCaseId = workflow.Id,
-                Kind = CaseDocumentKind.Photo,
+                Kind = CaseDocumentKind.PhotoExterior,
                 FileName = "фасад.jpg",
                 StoredPath = "test://photo",
                 SizeBytes = 100,
@@ -174,7 +174,7 @@ internal static class AutomaticValuationSmoke
             }
             // Moves through Review before Approved, saving each step, so both transitions go
             // through SaveCase.
-            workflow.Status = ValuationWorkflowStatus.Review;
+            workflow.Status = ValuationWorkflowStatus.UnderReview;
             cases.SaveCase(workflow, userId, "Автоматическая проверка", "Передано на проверку", "");
             workflow.Status = ValuationWorkflowStatus.Approved;
             cases.SaveCase(workflow, userId, "Автоматическая проверка", "Утверждено", "");
@@ -242,7 +242,7 @@ internal static class AutomaticValuationSmoke
         public bool IsEnabled { get; set; } = true;
         public Task<ProviderStatus> CheckStatusAsync() => Task.FromResult(new ProviderStatus
         {
-            ProviderName = Name, State = ProviderState.Available, Message = "Готов",
+            ProviderName = Name, State = ProviderState.Ready, Message = "Готов",
             SupportsMarketSearch = true, CheckedAt = DateTime.Now
         });
         public Task<SearchResult> SearchAsync(PropertySearchRequest request, IProgress<SourceProgress>? progress, CancellationToken cancellationToken)
@@ -253,7 +253,7 @@ internal static class AutomaticValuationSmoke
             return Task.FromResult(new SearchResult
             {
                 ProviderName = Name, Offers = offers,
-                Status = new ProviderStatus { ProviderName = Name, State = ProviderState.Available, Message = "Готово", SupportsMarketSearch = true, CheckedAt = DateTime.Now }
+                Status = new ProviderStatus { ProviderName = Name, State = ProviderState.Ready, Message = "Готово", SupportsMarketSearch = true, CheckedAt = DateTime.Now }
             });
         }
     }

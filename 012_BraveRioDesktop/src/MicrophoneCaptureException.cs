@@ -1,5 +1,7 @@
 namespace BraveRio.Desktop;
 
+internal enum MicrophoneCaptureErrorKind { PermissionDenied, NoMicrophone, MicrophoneBusy, RecordingFailed }
+
 internal sealed class MicrophoneCaptureException : InvalidOperationException
 {
     public MicrophoneCaptureException(MicrophoneCaptureErrorKind kind, string message, Exception? innerException = null)

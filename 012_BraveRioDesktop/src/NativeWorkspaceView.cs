@@ -321,7 +321,7 @@ public partial class NativeWorkspaceView : UserControl, IDisposable
     private async Task ExecuteVoiceCommandAsync(VoiceAssistantCommand command)
     {
         // Only comparables search by address is handled. A null command counts as unsupported.
-        if (command == null || command.Kind != VoiceCommandKind.SearchComparables)
+        if (command == null || command.Kind != VoiceCommandKind.FindComparablesByAddress)
         {
             ShowVoiceResponse("Команда не поддерживается.");
             await SpeakVoiceAsync("Команда не поддерживается.");

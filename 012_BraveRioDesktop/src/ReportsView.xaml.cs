@@ -168,4 +168,10 @@ namespace BraveRio.Desktop
         {
         }
     }
+
+    internal sealed class ReportAssessmentItem
+    {
+        public string Id { get; set; } = "";
+        public string Caption { get; set; } = "";
+    }
 }

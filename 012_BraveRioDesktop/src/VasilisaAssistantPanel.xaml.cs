@@ -353,7 +353,7 @@ public partial class VasilisaAssistantPanel : UserControl, IDisposable
         // A message the interpreter reads as a find-comparables command is handled locally. It
         // never reaches the chat server, and credentialsProvider is not called.
         if (interpreter.TryInterpret(text, out var command, out _)
-            && command.Kind == VoiceAddressCommandKind.FindComparables)
+            && command.Kind == VoiceCommandKind.FindComparablesByAddress)
         {
             // Address commands keep their established local, no-credentials path.
             findComparables!(command.Address);

@@ -6,6 +6,8 @@ using System.Windows.Threading;
 
 namespace BraveRio.Desktop
 {
+    public enum VasilisaAssistantState { Idle, Listening, Thinking, Speaking, Error }
+
     /// <summary>
     /// Carries the new assistant state and a status text for listeners.
     /// </summary>

@@ -1,5 +1,12 @@
 namespace BraveRio.Desktop;
 
+internal enum VoiceCommandKind { FindComparablesByAddress }
+
+internal interface IVoiceCommandInterpreter
+{
+    bool TryInterpret(string? text, out VoiceAssistantCommand? command, out string errorMessage);
+}
+
 // Команды задаёт только типизированный интерпретатор.
 // Расшифровка речи получает не права выполнения, а сырой текст для разбора.
 internal sealed class VoiceAssistantCommand
