@@ -191,7 +191,7 @@ internal static class AutomaticValuationSmoke
     /// Copies the result into a storable snapshot; result.Valuation is read without a null check,
     /// so call this only after Valuation has been verified as non-null.
     /// </summary>
-    private static ValuationResultSnapshot ToSnapshot(Assessment subject, string userId, AutomaticValuationResult result)
+    internal static ValuationResultSnapshot ToSnapshot(Assessment subject, string userId, AutomaticValuationResult result)
     {
         var snapshot = new ValuationResultSnapshot
         {

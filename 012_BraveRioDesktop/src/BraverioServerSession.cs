@@ -100,6 +100,15 @@ internal sealed class WindowsDpapiBraverioServerCredentialStore
     public void Delete() => file.Delete();
 
     /// <summary>
+    /// The stored session when it is still usable, else null; a damaged store counts as none.
+    /// </summary>
+    public static BraverioServerCredentials? StoredSession()
+    {
+        try { return new WindowsDpapiBraverioServerCredentialStore().Load() is { IsUsable: true } credentials ? credentials : null; }
+        catch (Exception exception) { AppLog.Warning("The server session could not be read", exception); return null; }
+    }
+
+    /// <summary>
     /// The server the program signs in to: BRAVERIO_SERVER_URL, which App fills from the
     /// configuration unless the environment already set it.
     /// </summary>

@@ -20,7 +20,6 @@ internal sealed class BraverioServerSyncService(AssessmentRepository repository,
         if (credentials == null || !credentials.IsUsable) throw new InvalidOperationException("Компас оценка Server не подключён.");
         var store = new MarketSyncStateStore(credentials.BaseUrl!, credentials.UserId ?? credentials.Login ?? "", "cases");
         var state = store.Load();
-        var startedAt = DateTimeOffset.Now;
         var result = new BraverioServerSyncResult();
 
         var changed = await Task.Run(() => ChangedSince(state.LastSynchronizedAt), cancellationToken).ConfigureAwait(false);
@@ -42,7 +41,8 @@ internal sealed class BraverioServerSyncService(AssessmentRepository repository,
             if (!page.HasMore || next <= since) { since = page.ServerTime > since ? page.ServerTime : since; break; }
             since = next;
         }
-        state.LastSynchronizedAt = startedAt;
+        // Taken after the pull, so the requests just received are not sent back next time.
+        state.LastSynchronizedAt = DateTimeOffset.Now;
         state.ServerUpdatedAt = since;
         store.Save(state);
         return result;

@@ -64,6 +64,16 @@ internal sealed class LoginViewModel : ViewModelBase
         _ => SystemRoles.Appraiser
     };
 
+    /// <summary>
+    /// The server's name of a local role, for accounts created or edited here.
+    /// </summary>
+    internal static string ServerRole(string? localRole) => LocalRole(localRole) switch
+    {
+        SystemRoles.ChiefAdministrator => "chief_administrator",
+        SystemRoles.SeniorAppraiser => "senior_appraiser",
+        var role => role.ToLowerInvariant()
+    };
+
     private bool Try(Func<UserSession> signIn)
     {
         try

@@ -537,6 +537,7 @@ public partial class NativeWorkspaceView : UserControl, IDisposable
         viewModel.ComparedItems.CollectionChanged -= OnComparisonChanged;
         NativeMap.ListingSelected -= OnMapListingSelected;
         voiceAssistant.Dispose();
+        NativeMap.Dispose();
         viewModel.Dispose();
     }
 

@@ -222,7 +222,7 @@ internal sealed class NativeWorkspaceViewModel : ViewModelBase, IDisposable
     public async Task SynchronizeServerAsync(bool forceLocalUpload)
     {
         if (IsBusy) return;
-        var credentials = StoredSession();
+        var credentials = WindowsDpapiBraverioServerCredentialStore.StoredSession();
         if (credentials == null)
         {
             StatusText = "Общая база недоступна: нет входа в Компас оценка Server · локальных объектов: " + local.Count;
@@ -247,7 +247,7 @@ internal sealed class NativeWorkspaceViewModel : ViewModelBase, IDisposable
 
     public async Task RefreshServerNotificationsAsync()
     {
-        var credentials = StoredSession();
+        var credentials = WindowsDpapiBraverioServerCredentialStore.StoredSession();
         if (credentials == null)
         {
             Notifications.ReplaceRange([new MarketNotificationViewModel { Kind = "Сервер", Title = "Уведомления недоступны", Description = "Уведомления приходят с Компас оценка Server. Выполните вход под серверной учётной записью.", Time = "", Color = "#F2B84B" }]);
@@ -270,12 +270,6 @@ internal sealed class NativeWorkspaceViewModel : ViewModelBase, IDisposable
             AppLog.Warning("Notifications were not loaded", exception);
             StatusText = "Уведомления не загружены: " + exception.Message;
         }
-    }
-
-    private static BraverioServerCredentials? StoredSession()
-    {
-        try { return new WindowsDpapiBraverioServerCredentialStore().Load() is { IsUsable: true } credentials ? credentials : null; }
-        catch (Exception exception) { AppLog.Warning("The server session could not be read", exception); return null; }
     }
 
     private static string Key(MarketProperty value) => value.Source + "|" + (value.SourceId ?? value.Url ?? value.Address ?? "");
