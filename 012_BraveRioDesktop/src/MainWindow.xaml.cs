@@ -97,11 +97,12 @@ internal partial class MainWindow : Window
     /// <summary>
     /// The dashboard, team and administration pages are part of this window; every other page is
     /// a view made on first use and kept until the window closes. Names the shell has no page for
-    /// ("admin-…", unknown) lead to the nearest page.
+    /// ("admin-…", the market's notifications, unknown ones) lead to the nearest page.
     /// </summary>
     private void ShowPage(string page)
     {
         if (page.StartsWith("admin-", StringComparison.OrdinalIgnoreCase)) { ViewModel.CurrentPage = "admin"; return; }
+        if (page == "notifications") { Workspace().ShowPage("notifications"); return; }
         var view = page is "dashboard" or "team" or "admin" ? null : View(page);
         if (view == null && page is not ("dashboard" or "team" or "admin")) { ViewModel.CurrentPage = "dashboard"; return; }
         ViewHost.Content = view;
