@@ -67,7 +67,7 @@ namespace Braverio.Sources
         {
             if (property == null) throw new ArgumentNullException(nameof(property));
             var text = (property.Title + ". " + property.Description).Trim();
-            property.Gas = Read(property, property.Gas, "Gas", text, @"газ", @"(без|нет)\s+газа|газа\s+нет");
+            property.Gas = Read(property, property.Gas, "Gas", text, @"\bгаз(?!он|ет)", @"(без|нет)\s+газа|газа\s+нет");
             property.Electricity = Read(property, property.Electricity, "Electricity", text, @"электричеств|электроэнерг|свет\b|\d\s*квт", @"(без|нет)\s+(электричества|света)");
             var power = Power.Match(text);
             if (power.Success && !property.ExtraProperties.ContainsKey("PowerKw")) property.ExtraProperties["PowerKw"] = power.Groups[1].Value.Replace(',', '.');

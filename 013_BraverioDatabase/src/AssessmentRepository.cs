@@ -136,8 +136,7 @@ public sealed class AssessmentRepository : IAssessmentRepository, IValuationCase
     {
         if (value == null) throw new ArgumentNullException(nameof(value));
         Initialize();
-        var previous = Scalar("SELECT status FROM valuation_cases WHERE id=$id", ("$id", value.Id));
-        var existing = previous == null ? (ValuationCase?)null : Read<ValuationCase>("SELECT data FROM valuation_cases WHERE id=$id", ("$id", value.Id)).First();
+        var existing = Read<ValuationCase>("SELECT data FROM valuation_cases WHERE id=$id", ("$id", value.Id)).FirstOrDefault();
         value.Version = (existing?.Version ?? 0) + 1;
         value.ModifiedAt = DateTime.Now;
         InTransaction(() =>
@@ -146,11 +145,11 @@ public sealed class AssessmentRepository : IAssessmentRepository, IValuationCase
             "ON CONFLICT(id) DO UPDATE SET assessment_id=excluded.assessment_id, created_by=excluded.created_by, assigned_to=excluded.assigned_to, status=excluded.status, modified_at=excluded.modified_at, data=excluded.data",
             ("$id", value.Id), ("$assessment", value.AssessmentId), ("$created", value.CreatedBy), ("$assigned", value.AssignedTo), ("$status", (int)value.Status),
             ("$modified", Time(value.ModifiedAt)), ("$data", JsonSerializer.Serialize(value, Json)));
-            var changed = previous == null || Convert.ToInt32(previous) != (int)value.Status;
+            var changed = existing == null || existing.Status != value.Status;
             AddEvent(new WorkflowEvent
             {
                 ValuationCaseId = value.Id, UserId = actorUserId, UserName = actorName, Action = action, Details = details,
-                FromStatus = changed && previous != null ? WorkflowLabels.Russian((ValuationWorkflowStatus)Convert.ToInt32(previous)) : null,
+                FromStatus = changed && existing != null ? WorkflowLabels.Russian(existing.Status) : null,
                 ToStatus = changed ? WorkflowLabels.Russian(value.Status) : null
             });
         });

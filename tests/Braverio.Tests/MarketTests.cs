@@ -119,6 +119,9 @@ public sealed class MarketTests
         new PropertyTextExtractor().Enrich(without);
         Assert.Equal(TriState.No, without.Gas);
         Assert.Equal(TriState.No, without.Electricity);
+        var lawn = new MarketProperty { Description = "Участок с газоном." };
+        new PropertyTextExtractor().Enrich(lawn);
+        Assert.Equal(TriState.Unknown, lawn.Gas);
     }
 
     [Fact]
