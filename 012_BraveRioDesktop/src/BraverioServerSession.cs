@@ -36,7 +36,7 @@ internal sealed class BraverioServerConnectionResult
     public bool IsSuccess => State == BraverioServerConnectionState.Connected;
 }
 
-internal sealed class ServerClientConfiguration { public bool ServerManaged { get; set; } public bool RestAppReady { get; set; } public bool YandexMapsReady { get; set; } }
+internal sealed class ServerClientConfiguration { public bool ServerManaged { get; set; } public bool RestAppReady { get; set; } }
 internal sealed class ServerMapTile { public byte[] Bytes { get; set; } = []; public string ContentType { get; set; } = "image/png"; }
 internal sealed class ServerMarketListingPage { public List<MarketProperty>? Items { get; set; } public long Total { get; set; } public bool HasMore { get; set; } public DateTimeOffset? UpdatedAt { get; set; } }
 internal sealed class ServerMarketImportError { public int Index { get; set; } public string? Message { get; set; } }
@@ -55,10 +55,10 @@ internal sealed class ServerSyncChange
     public ValuationCase? Case { get; set; }
     public Assessment? Assessment { get; set; }
 }
-internal sealed class ServerPushResponse { public int Accepted { get; set; } public int Conflicts { get; set; } public List<string>? ConflictIds { get; set; } public DateTimeOffset ServerTime { get; set; } }
+internal sealed class ServerPushResponse { public int Accepted { get; set; } public int Conflicts { get; set; } }
 internal sealed class ServerPullResponse { public List<ServerSyncChange>? Changes { get; set; } public DateTimeOffset ServerTime { get; set; } public bool HasMore { get; set; } }
-internal sealed class ServerChatContact { public string Id { get; set; } = ""; public string? FullName { get; set; } public string? Role { get; set; } public string? Department { get; set; } public int UnreadCount { get; set; } public DateTimeOffset? LastMessageAt { get; set; } public override string ToString() => (FullName ?? Id) + (UnreadCount > 0 ? " (" + UnreadCount + ")" : ""); }
-internal sealed class ServerChatMessage { public long Id { get; set; } public string? SenderId { get; set; } public string? SenderName { get; set; } public string? RecipientId { get; set; } public string Body { get; set; } = ""; public DateTimeOffset SentAt { get; set; } public bool IsRead { get; set; } }
+internal sealed class ServerChatContact { public string Id { get; set; } = ""; public string? FullName { get; set; } public int UnreadCount { get; set; } public override string ToString() => (FullName ?? Id) + (UnreadCount > 0 ? " (" + UnreadCount + ")" : ""); }
+internal sealed class ServerChatMessage { public long Id { get; set; } public string? SenderId { get; set; } public string? SenderName { get; set; } public string Body { get; set; } = ""; public DateTimeOffset SentAt { get; set; } }
 internal sealed class ServerNotification { public long Id { get; set; } public string? Kind { get; set; } public string? Title { get; set; } public string? Message { get; set; } public DateTimeOffset CreatedAt { get; set; } public bool IsRead { get; set; } }
 internal sealed class ServerAccessKeyInfo { public string KeyId { get; set; } = ""; public string Token { get; set; } = ""; public string? Login { get; set; } public string? FullName { get; set; } public DateTimeOffset IssuedAt { get; set; } public DateTimeOffset ExpiresAt { get; set; } }
 internal sealed class ServerChatRestriction
@@ -70,7 +70,7 @@ internal sealed class ServerChatRestriction
     public bool Blocked { get; set; }
     public override string ToString() => (SenderName ?? SenderUserId) + " → " + (RecipientName ?? RecipientUserId) + (Blocked ? " · запрещено" : " · разрешено");
 }
-internal sealed class ServerUserInfo { public string Id { get; set; } = ""; public string? Login { get; set; } public string? FullName { get; set; } public string? Role { get; set; } public string? Email { get; set; } public string? Phone { get; set; } public string? Position { get; set; } public string? Department { get; set; } public bool Active { get; set; } }
+internal sealed class ServerUserInfo { public string Id { get; set; } = ""; public string? Login { get; set; } public string? FullName { get; set; } public string? Role { get; set; } public bool Active { get; set; } }
 
 /// <summary>
 /// A small JSON file protected with Windows DPAPI for the current user, so nothing in it stands

@@ -103,8 +103,7 @@ internal sealed class NativeWorkspaceViewModel : ViewModelBase, IDisposable
 
     public bool HasItems => FilteredItems.Count > 0;
     public bool HasComparison => ComparedItems.Count > 0;
-    public int PageCount => Math.Max(1, (FilteredItems.Count + PageSize - 1) / PageSize);
-    public int PageNumber => pageIndex + 1;
+    private int PageCount => Math.Max(1, (FilteredItems.Count + PageSize - 1) / PageSize);
 
     /// <summary>
     /// Reads the local base again and applies the saved filters to it.
@@ -168,8 +167,6 @@ internal sealed class NativeWorkspaceViewModel : ViewModelBase, IDisposable
     private void ShowPage()
     {
         PagedItems.ReplaceRange(FilteredItems.Skip(pageIndex * PageSize).Take(PageSize));
-        Raise(nameof(PageNumber));
-        Raise(nameof(PageCount));
     }
 
     public bool CanSelectAnother(MarketListingViewModel item) => ComparedItems.Count < MaximumComparedItems || ComparedItems.Contains(item);

@@ -36,14 +36,15 @@ public sealed class WorkspaceAndSettingsTests
         Assert.Equal(230, workspace.FilteredItems.Count);
         Assert.Equal(NativeWorkspaceViewModel.PageSize, workspace.PagedItems.Count);
         workspace.NextResultPage(); workspace.NextResultPage(); workspace.NextResultPage();
-        Assert.Equal((3, 30), (workspace.PageNumber, workspace.PagedItems.Count));
+        Assert.Equal(30, workspace.PagedItems.Count);
+        Assert.Same(workspace.FilteredItems[200], workspace.PagedItems[0]);
         workspace.PreviousResultPage();
-        Assert.Equal(2, workspace.PageNumber);
+        Assert.Same(workspace.FilteredItems[100], workspace.PagedItems[0]);
 
         workspace.ApplyFilters("улица", "Квартира", "Авито", "40", "100,5", "", "5 600 000 ₽", "Москва", true);
         Assert.All(workspace.FilteredItems, x => Assert.True(x.Source == "Авито" && x.Property.Area is >= 40 and <= 100.5 && x.Property.OfferPrice <= 5_600_000 && x.Address.StartsWith("Москва")));
         Assert.Equal(20, workspace.FilteredItems.Count);
-        Assert.Equal(1, workspace.PageNumber);
+        Assert.Same(workspace.FilteredItems[0], workspace.PagedItems[0]);
 
         foreach (var item in workspace.FilteredItems.Take(NativeWorkspaceViewModel.MaximumComparedItems + 1)) item.IsCompared = true;
         Assert.Equal(NativeWorkspaceViewModel.MaximumComparedItems, workspace.ComparedItems.Count);
