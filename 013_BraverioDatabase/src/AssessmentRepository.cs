@@ -57,10 +57,10 @@ public sealed class AssessmentRepository : IAssessmentRepository, IValuationCase
         opened.Open();
         connection = opened;
         Execute(@"PRAGMA journal_mode=WAL;
-            CREATE TABLE IF NOT EXISTS assessments (id TEXT PRIMARY KEY, owner_user_id TEXT, status TEXT, modified_at TEXT NOT NULL, data TEXT NOT NULL);
+            CREATE TABLE IF NOT EXISTS assessments (id TEXT PRIMARY KEY, owner_user_id TEXT, modified_at TEXT NOT NULL, data TEXT NOT NULL);
             CREATE INDEX IF NOT EXISTS ix_assessments_owner ON assessments(owner_user_id);
             CREATE INDEX IF NOT EXISTS ix_assessments_modified ON assessments(modified_at DESC);
-            CREATE TABLE IF NOT EXISTS valuation_cases (id TEXT PRIMARY KEY, assessment_id TEXT, created_by TEXT, assigned_to TEXT, status INTEGER NOT NULL, modified_at TEXT NOT NULL, data TEXT NOT NULL);
+            CREATE TABLE IF NOT EXISTS valuation_cases (id TEXT PRIMARY KEY, assessment_id TEXT, created_by TEXT, assigned_to TEXT, modified_at TEXT NOT NULL, data TEXT NOT NULL);
             CREATE INDEX IF NOT EXISTS ix_cases_assessment ON valuation_cases(assessment_id);
             CREATE INDEX IF NOT EXISTS ix_cases_assigned ON valuation_cases(assigned_to);
             CREATE INDEX IF NOT EXISTS ix_cases_created ON valuation_cases(created_by);
@@ -81,9 +81,9 @@ public sealed class AssessmentRepository : IAssessmentRepository, IValuationCase
         if (assessment == null) throw new ArgumentNullException(nameof(assessment));
         Initialize();
         assessment.ModifiedAt = DateTime.Now;
-        Execute("INSERT INTO assessments (id, owner_user_id, status, modified_at, data) VALUES ($id, $owner, $status, $modified, $data) " +
-            "ON CONFLICT(id) DO UPDATE SET owner_user_id=excluded.owner_user_id, status=excluded.status, modified_at=excluded.modified_at, data=excluded.data",
-            ("$id", assessment.Id), ("$owner", assessment.OwnerUserId), ("$status", assessment.Status), ("$modified", Time(assessment.ModifiedAt)), ("$data", JsonSerializer.Serialize(assessment, Json)));
+        Execute("INSERT INTO assessments (id, owner_user_id, modified_at, data) VALUES ($id, $owner, $modified, $data) " +
+            "ON CONFLICT(id) DO UPDATE SET owner_user_id=excluded.owner_user_id, modified_at=excluded.modified_at, data=excluded.data",
+            ("$id", assessment.Id), ("$owner", assessment.OwnerUserId), ("$modified", Time(assessment.ModifiedAt)), ("$data", JsonSerializer.Serialize(assessment, Json)));
     }
 
     [MethodImpl(MethodImplOptions.Synchronized)]
@@ -141,9 +141,9 @@ public sealed class AssessmentRepository : IAssessmentRepository, IValuationCase
         value.ModifiedAt = DateTime.Now;
         InTransaction(() =>
         {
-            Execute("INSERT INTO valuation_cases (id, assessment_id, created_by, assigned_to, status, modified_at, data) VALUES ($id, $assessment, $created, $assigned, $status, $modified, $data) " +
-            "ON CONFLICT(id) DO UPDATE SET assessment_id=excluded.assessment_id, created_by=excluded.created_by, assigned_to=excluded.assigned_to, status=excluded.status, modified_at=excluded.modified_at, data=excluded.data",
-            ("$id", value.Id), ("$assessment", value.AssessmentId), ("$created", value.CreatedBy), ("$assigned", value.AssignedTo), ("$status", (int)value.Status),
+            Execute("INSERT INTO valuation_cases (id, assessment_id, created_by, assigned_to, modified_at, data) VALUES ($id, $assessment, $created, $assigned, $modified, $data) " +
+            "ON CONFLICT(id) DO UPDATE SET assessment_id=excluded.assessment_id, created_by=excluded.created_by, assigned_to=excluded.assigned_to, modified_at=excluded.modified_at, data=excluded.data",
+            ("$id", value.Id), ("$assessment", value.AssessmentId), ("$created", value.CreatedBy), ("$assigned", value.AssignedTo),
             ("$modified", Time(value.ModifiedAt)), ("$data", JsonSerializer.Serialize(value, Json)));
             var changed = existing == null || existing.Status != value.Status;
             AddEvent(new WorkflowEvent
