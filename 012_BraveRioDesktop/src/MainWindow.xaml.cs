@@ -84,8 +84,6 @@ internal partial class MainWindow : Window
 
     private User CurrentUser => session.User;
 
-    // ---- navigation ----
-
     private void ViewModelChanged(object? sender, PropertyChangedEventArgs e)
     {
         if (e.PropertyName == nameof(MainShellViewModel.CurrentPage)) ShowPage(ViewModel.CurrentPage);
@@ -97,11 +95,10 @@ internal partial class MainWindow : Window
     /// <summary>
     /// The dashboard, team and administration pages are part of this window; every other page is
     /// a view made on first use and kept until the window closes. Names the shell has no page for
-    /// ("admin-…", the market's notifications, unknown ones) lead to the nearest page.
+    /// (the market's notifications, unknown ones) lead to the nearest page.
     /// </summary>
     private void ShowPage(string page)
     {
-        if (page.StartsWith("admin-", StringComparison.OrdinalIgnoreCase)) { ViewModel.CurrentPage = "admin"; return; }
         if (page == "notifications") { Workspace().ShowPage("notifications"); return; }
         var view = page is "dashboard" or "team" or "admin" ? null : View(page);
         if (view == null && page is not ("dashboard" or "team" or "admin")) { ViewModel.CurrentPage = "dashboard"; return; }
@@ -164,8 +161,6 @@ internal partial class MainWindow : Window
         foreach (var (button, label) in navigationLabels) button.Content = collapsed ? Convert.ToString(label)!.Split(' ')[0] : label;
         CollapseButton.Content = collapsed ? "»" : "«  Свернуть";
     }
-
-    // ---- dashboard ----
 
     private async Task RefreshDashboardAsync()
     {
@@ -237,8 +232,8 @@ internal partial class MainWindow : Window
         var subject = item == null ? null : assessments.Get(item.Id!);
         if (subject == null) return;
         var settings = SystemSettingsManager.Load();
-        var radius = Math.Max(1, settings.ComparableRadiusKm);
-        var difference = Math.Clamp(settings.MaximumAreaDifferencePercent, 1, 90) / 100.0;
+        var radius = settings.ComparableRadiusKm;
+        var difference = settings.MaximumAreaDifferencePercent / 100.0;
         var options = new AutomaticSearchOptions
         {
             MinimumAreaFactor = 1 - difference,
@@ -271,8 +266,6 @@ internal partial class MainWindow : Window
         catch (Exception exception) { AppDialogWindow.ShowMessage(this, "Оценка не выполнена", exception.Message, AppDialogKind.Error); }
         finally { IsEnabled = true; }
     }
-
-    // ---- administration ----
 
     private User? SelectedUser()
     {
@@ -431,8 +424,6 @@ internal partial class MainWindow : Window
 
     private void RestAppClick(object sender, RoutedEventArgs e) => OpenRestAppSettings();
 
-    // ---- settings ----
-
     private void OpenRestAppSettings()
     {
         new RestAppSettingsWindow(new WindowsDpapiRestAppCredentialStore()) { Owner = this }.ShowDialog();
@@ -474,8 +465,6 @@ internal partial class MainWindow : Window
         e.Handled = true;
         SaveInterfaceSettings();
     }
-
-    // ---- floating chat button and assistant ----
 
     private void ChatClick(object sender, RoutedEventArgs e)
     {
@@ -534,8 +523,6 @@ internal partial class MainWindow : Window
             SaveInterfaceSettings();
         };
     }
-
-    // ---- render test hooks ----
 
     internal void SelectSystemSettingsForTest() => AdminTabs.SelectedItem = SystemSettingsTab;
 

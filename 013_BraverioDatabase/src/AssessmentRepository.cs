@@ -73,8 +73,6 @@ public sealed class AssessmentRepository : IAssessmentRepository, IValuationCase
             CREATE TABLE IF NOT EXISTS market_listings (source_key TEXT NOT NULL, source_id_key TEXT NOT NULL, property_type_key TEXT, area REAL NOT NULL, data TEXT NOT NULL, PRIMARY KEY (source_key, source_id_key));");
     }
 
-    // ---- assessments ----
-
     [MethodImpl(MethodImplOptions.Synchronized)]
     public void Save(Assessment assessment)
     {
@@ -124,8 +122,6 @@ public sealed class AssessmentRepository : IAssessmentRepository, IValuationCase
             DELETE FROM valuation_results WHERE assessment_id=$id;
             DELETE FROM assessments WHERE id=$id;", ("$id", id)));
     }
-
-    // ---- request cases ----
 
     /// <summary>
     /// Stores the case and logs the action; the event carries the statuses only when the status
@@ -224,8 +220,6 @@ public sealed class AssessmentRepository : IAssessmentRepository, IValuationCase
         return Read<WorkflowEvent>("SELECT data FROM workflow_events WHERE valuation_case_id=$id ORDER BY occurred_at, rowid", ("$id", caseId));
     }
 
-    // ---- valuation results ----
-
     [MethodImpl(MethodImplOptions.Synchronized)]
     public void SaveValuationResult(ValuationResultSnapshot result)
     {
@@ -242,8 +236,6 @@ public sealed class AssessmentRepository : IAssessmentRepository, IValuationCase
         Initialize();
         return Read<ValuationResultSnapshot>("SELECT data FROM valuation_results WHERE assessment_id=$id ORDER BY created_at DESC, rowid DESC LIMIT 1", ("$id", assessmentId)).FirstOrDefault();
     }
-
-    // ---- market base ----
 
     /// <summary>
     /// Inserts or replaces listings by source and source id, ignoring case; a listing seen before

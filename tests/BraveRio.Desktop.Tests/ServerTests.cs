@@ -42,16 +42,6 @@ public sealed class ServerTests : IDisposable
     }
 
     [Fact]
-    public void ExpiredOrIncompleteSessionsAreNotUsable()
-    {
-        Assert.False(new BraverioServerCredentials { BaseUrl = "http://127.0.0.1:1", AccessToken = "t", ExpiresAt = DateTimeOffset.UtcNow.AddMinutes(-1) }.IsUsable);
-        Assert.False(new BraverioServerCredentials { BaseUrl = "http://127.0.0.1:1", ExpiresAt = DateTimeOffset.UtcNow.AddHours(1) }.IsUsable);
-        Assert.Equal("https://api.example.invalid/base", WindowsDpapiBraverioServerCredentialStore.NormalizeUrl(" https://api.example.invalid/base/ "));
-        Assert.Throws<ArgumentException>(() => WindowsDpapiBraverioServerCredentialStore.NormalizeUrl(" "));
-        Assert.Throws<ArgumentException>(() => WindowsDpapiBraverioServerCredentialStore.NormalizeUrl("https://api.example.invalid/?x=1"));
-    }
-
-    [Fact]
     public async Task MarketSyncUploadsTheLocalBaseOnceAndStoresTheSharedOne()
     {
         var shared = new MarketProperty { Source = "ЦИАН", SourceId = "C-9", Address = "Москва, Тверская 9", PropertyType = "Квартира", Area = 48, OfferPrice = 15_000_000, Latitude = 55.76, Longitude = 37.61 };

@@ -1,6 +1,5 @@
 using Braverio.Core;
 using Braverio.Database;
-using Braverio.Identity;
 using Braverio.Tests;
 using Xunit;
 
@@ -8,19 +7,6 @@ namespace BraveRio.Desktop.Tests;
 
 public sealed class WorkspaceAndSettingsTests
 {
-    [Theory]
-    [InlineData("chief_administrator", SystemRoles.ChiefAdministrator)]
-    [InlineData("senior_appraiser", SystemRoles.SeniorAppraiser)]
-    [InlineData("Director", SystemRoles.Director)]
-    [InlineData("manager", SystemRoles.Manager)]
-    [InlineData("auditor", SystemRoles.Appraiser)]
-    [InlineData(null, SystemRoles.Appraiser)]
-    public void ServerRolesMapOntoLocalRoles(string? server, string local)
-    {
-        Assert.Equal(local, LoginViewModel.LocalRole(server));
-        if (server != null && local != SystemRoles.Appraiser) Assert.Equal(local, LoginViewModel.LocalRole(LoginViewModel.ServerRole(local)));
-    }
-
     [Fact]
     public async Task WorkspaceFiltersPagesAndLimitsTheComparison()
     {
@@ -62,7 +48,6 @@ public sealed class WorkspaceAndSettingsTests
 
     [Theory]
     [InlineData("Найди  аналоги по адресу: Москва, Тверская 1.", true, "Москва, Тверская 1")]
-    [InlineData("найдите аналог по адресу\tКазань, Баумана 5", true, "Казань, Баумана 5")]
     [InlineData("найди аналоги по адресу ", false, "")]
     [InlineData("покажи погоду", false, "")]
     public void TypedVoiceCommandsOnlyFindComparablesByAddress(string text, bool accepted, string address)

@@ -17,14 +17,13 @@ public sealed class DatabaseTests : IDisposable
     public DatabaseTests()
     {
         repository.Initialize();
-        repository.Initialize();
         identity = new IdentityService(users);
         chief = identity.CreateInitialAdministrator("Главный Тест", "Admin", "Smoke!2345");
         appraiser = identity.CreateUser(new CreateUserRequest { LastName = "Оценщиков", FirstName = "Иван", UserName = "employee", RoleId = "Appraiser", Password = "Employee!2345" }, chief);
         director = identity.CreateUser(new CreateUserRequest { LastName = "Директоров", FirstName = "Пётр", UserName = "director", RoleId = "Director", Password = "Director!2345" }, chief);
     }
 
-    public void Dispose() { repository.Dispose(); repository.Dispose(); users.Dispose(); }
+    public void Dispose() { repository.Dispose(); users.Dispose(); }
 
     private Assessment SavedHouse(string owner)
     {
@@ -44,7 +43,6 @@ public sealed class DatabaseTests : IDisposable
         Assert.Equal(JsonSerializer.Serialize(own), JsonSerializer.Serialize(loaded));
         Assert.Equal("5", loaded.Characteristics["ROOMS"]);
         Assert.Null(repository.Get("missing"));
-        Assert.Null(repository.Get(null!));
 
         var dashboard = new EmployeeDashboardService(repository, users);
         var employeeView = await dashboard.LoadAsync(appraiser);

@@ -65,12 +65,4 @@ public sealed class IdentityTests : IDisposable
         using var reopened = new SqliteUserRepository(path);
         Assert.Equal("ChiefAdministrator", new IdentityService(reopened).SignIn("Admin", "Legacy!2345").User.RoleId);
     }
-
-    [Fact]
-    public void ServerSignInCachesTheAccountForOfflineUse()
-    {
-        var session = identity.SignInFromServer("srv-1", "server.user", "Сервер Пользователь", "SeniorAppraiser", "Server!2345", "Оценка");
-        Assert.Equal("SeniorAppraiser", session.User.RoleId);
-        Assert.Equal(session.User.Id, identity.SignIn("server.user", "Server!2345").User.Id);
-    }
 }

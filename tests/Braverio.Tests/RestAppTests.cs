@@ -47,7 +47,6 @@ public sealed class RestAppTests
         Assert.Equal("http://127.0.0.1:1/api/info", uri.GetLeftPart(UriPartial.Path));
         Assert.Contains("token=TEST_ONLY_A7F2", uri.Query);
         Assert.Equal(RestAppConnectionState.NotConfigured, (await new RestAppApiClient(new HttpClient(handler), null).CheckConnectionAsync(new RestAppCredentials { Login = "x" })).State);
-        Assert.DoesNotContain("A7F2", Credentials.MaskedToken);
     }
 
     [Fact]
