@@ -90,7 +90,15 @@ internal partial class MainWindow : Window
         if (e.PropertyName == nameof(MainShellViewModel.HasItems)) TasksEmpty.Visibility = ViewModel.HasItems ? Visibility.Collapsed : Visibility.Visible;
     }
 
-    private void NavigateClick(object sender, RoutedEventArgs e) => ViewModel.CurrentPage = (string)((Button)sender).Tag;
+    /// <summary>
+    /// «Рынок» always leads to the listings: the market's notifications page hides their tabs.
+    /// </summary>
+    private void NavigateClick(object sender, RoutedEventArgs e)
+    {
+        var page = (string)((Button)sender).Tag;
+        ViewModel.CurrentPage = page;
+        if (page == "workspace" && Workspace().ViewModel.CurrentPage == "notifications") Workspace().ShowPage("objects");
+    }
 
     /// <summary>
     /// The dashboard, team and administration pages are part of this window; every other page is

@@ -61,6 +61,7 @@ internal sealed class NativeWorkspaceViewModel : ViewModelBase, IDisposable
     private List<MarketProperty> local = [];
     private MarketListingViewModel? selectedItem;
     private string statusText = "";
+    private string searchSummary = "";
     private bool isBusy;
     private int pageIndex;
 
@@ -127,8 +128,9 @@ internal sealed class NativeWorkspaceViewModel : ViewModelBase, IDisposable
 
     /// <summary>
     /// Filters the local base by text, type, source, area, price and place. Blank or unreadable
-    /// bounds do not filter; "Все типы" and "Все источники" mean any. Compared listings stay
-    /// compared.
+    /// bounds do not filter; "Все типы" and "Все источники" mean any. The offers of the current
+    /// live search pass the text and place tests, as the address they were found for is written
+    /// otherwise. Compared listings stay compared.
     /// </summary>
     public void ApplyFilters(string query, string propertyType, string source, string minimumArea, string maximumArea, string minimumPrice, string maximumPrice, string location, bool persist)
     {
@@ -137,12 +139,12 @@ internal sealed class NativeWorkspaceViewModel : ViewModelBase, IDisposable
         if (persist) State.Save(userId);
         double? areaFrom = Number(minimumArea), areaTo = Number(maximumArea), priceFrom = Number(minimumPrice), priceTo = Number(maximumPrice);
         var matches = local.Where(x =>
-            Contains(string.Join(" ", x.Title, x.Address, x.Description, x.City, x.District, x.Metro), State.Query)
+            (liveKeys.Contains(Key(x)) || Contains(string.Join(" ", x.Title, x.Address, x.Description, x.City, x.District, x.Metro), State.Query)
+                && Contains(string.Join(" ", x.Region, x.City, x.District, x.Address), State.Location))
             && (State.PropertyType == "Все типы" || string.Equals(x.PropertyType, State.PropertyType, StringComparison.CurrentCultureIgnoreCase))
             && (State.Source == "Все источники" || Contains(x.Source, State.Source))
             && (areaFrom is null || x.Area >= areaFrom) && (areaTo is null || x.Area <= areaTo)
-            && (priceFrom is null || x.OfferPrice >= priceFrom) && (priceTo is null || x.OfferPrice <= priceTo)
-            && Contains(string.Join(" ", x.Region, x.City, x.District, x.Address), State.Location)).ToList();
+            && (priceFrom is null || x.OfferPrice >= priceFrom) && (priceTo is null || x.OfferPrice <= priceTo)).ToList();
         var perMeter = matches.Where(x => x.PricePerSquareMeter > 0).Select(x => (double)x.PricePerSquareMeter).OrderBy(x => x).ToList();
         var median = perMeter.Count == 0 ? 0 : perMeter.Count % 2 == 1 ? perMeter[perMeter.Count / 2] : (perMeter[perMeter.Count / 2 - 1] + perMeter[perMeter.Count / 2]) / 2;
         var compared = ComparedItems.ToDictionary(x => x.Key, StringComparer.OrdinalIgnoreCase);
@@ -155,7 +157,7 @@ internal sealed class NativeWorkspaceViewModel : ViewModelBase, IDisposable
         SelectedItem = items.FirstOrDefault(x => x.Key == selectedKey);
         pageIndex = 0;
         ShowPage();
-        StatusText = "Найдено объектов: " + items.Count + " из " + local.Count;
+        StatusText = "Найдено объектов: " + items.Count + " из " + local.Count + (searchSummary.Length == 0 ? "" : " · " + searchSummary);
         Raise(nameof(HasItems));
         Raise(nameof(HasComparison));
     }
@@ -182,7 +184,7 @@ internal sealed class NativeWorkspaceViewModel : ViewModelBase, IDisposable
 
     /// <summary>
     /// Avito and CIAN through Rest-App with the stored credentials; the offers go into the local
-    /// base and are shown as the current search.
+    /// base and are shown as the current search. Its summary stays in the status.
     /// </summary>
     public async Task SearchRestAppAsync(PropertySearchRequest request)
     {
@@ -199,15 +201,15 @@ internal sealed class NativeWorkspaceViewModel : ViewModelBase, IDisposable
             await Task.Run(() => repository.UpsertListings(offers), lifetime.Token);
             liveKeys.Clear();
             foreach (var offer in offers) liveKeys.Add(Key(offer));
-            await RefreshLocalAsync();
             var errors = result.ProviderResults.Where(x => !string.IsNullOrWhiteSpace(x.ErrorMessage)).Select(x => x.ProviderName + ": " + x.ErrorMessage);
-            StatusText = string.Join(" · ", result.ProviderResults.Select(x => x.ProviderName + ": " + (x.Offers?.Count ?? 0)).Concat(errors));
+            searchSummary = string.Join(" · ", result.ProviderResults.Select(x => x.ProviderName + ": " + (x.Offers?.Count ?? 0)).Concat(errors));
+            await RefreshLocalAsync();
         }
         catch (OperationCanceledException) when (lifetime.IsCancellationRequested) { }
         catch (Exception exception)
         {
             AppLog.Warning("Rest-App search failed", exception);
-            StatusText = "Поиск не выполнен: " + exception.Message;
+            StatusText = searchSummary = "Поиск не выполнен: " + exception.Message;
         }
         finally { IsBusy = false; }
     }

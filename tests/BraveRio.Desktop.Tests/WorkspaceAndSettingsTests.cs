@@ -46,6 +46,34 @@ public sealed class WorkspaceAndSettingsTests
         Assert.Equal("Дом", NativeWorkspaceState.Load(userId).PropertyType);
     }
 
+    [Fact]
+    public async Task AnAddressSearchShowsItsOffersAndKeepsEachProvidersResult()
+    {
+        using var server = new LoopbackServer(r => r.PathAndQuery.StartsWith("/api-cian/ads")
+            ? (200, "{\"status\":\"ok\",\"data\":[{\"id\":\"C-12\",\"price\":15000000,\"address\":\"Москва, ул. Тверская, 12\",\"area\":50}]}")
+            : (503, ""));
+        using var repository = new AssessmentRepository(TestSupport.TempFile(".db"));
+        repository.UpsertListings(new[] { new MarketProperty { Source = "Авито", SourceId = "OLD-1", Address = "Казань, Баумана 5", PropertyType = "Квартира", Area = 40, OfferPrice = 9_000_000 } });
+        using var workspace = new NativeWorkspaceViewModel("user-" + Guid.NewGuid().ToString("N"), repository);
+        Environment.SetEnvironmentVariable("BRAVERIO_RESTAPP_BASE_URL", server.BaseUrl);
+        Environment.SetEnvironmentVariable("BRAVERIO_RESTAPP_LOGIN", "test@example.invalid");
+        Environment.SetEnvironmentVariable("BRAVERIO_RESTAPP_TOKEN", "TEST_ONLY_TOKEN");
+        try
+        {
+            // As the view does: the filters with the address as the query, the search, the filters again.
+            workspace.ApplyFilters("Москва, Тверская 10", "Все типы", "Все источники", "", "", "", "", "", false);
+            await workspace.SearchRestAppAsync(new PropertySearchRequest { Location = "Москва, Тверская 10", PropertyType = "Квартира", DealType = "Продажа" });
+            workspace.ApplyFilters("Москва, Тверская 10", "Все типы", "Все источники", "", "", "", "", "", false);
+        }
+        finally
+        {
+            foreach (var name in new[] { "BRAVERIO_RESTAPP_BASE_URL", "BRAVERIO_RESTAPP_LOGIN", "BRAVERIO_RESTAPP_TOKEN" }) Environment.SetEnvironmentVariable(name, null);
+        }
+        Assert.Equal("C-12", Assert.Single(workspace.FilteredItems).Property.SourceId);
+        Assert.Contains("ЦИАН: 1", workspace.StatusText);
+        Assert.Contains("Авито: Сервис Rest-App временно недоступен", workspace.StatusText);
+    }
+
     [Theory]
     [InlineData("Найди  аналоги по адресу: Москва, Тверская 1.", true, "Москва, Тверская 1")]
     [InlineData("найди аналоги по адресу ", false, "")]
