@@ -61,8 +61,8 @@ internal sealed class BraverioServerSyncService(AssessmentRepository repository,
     }
 
     /// <summary>
-    /// A server case replaces the local one only when it is newer; its card comes with it when
-    /// there is none here yet.
+    /// A server case replaces the local one only when it is newer, and keeps the server's version;
+    /// its card comes with it when there is none here yet.
     /// </summary>
     private bool Apply(ServerSyncChange change)
     {
@@ -70,6 +70,7 @@ internal sealed class BraverioServerSyncService(AssessmentRepository repository,
         var local = repository.GetCase(change.Case.Id);
         if (local != null && local.Version >= change.Version) return false;
         if (change.Assessment != null && repository.Get(change.Assessment.Id) == null) repository.Save(change.Assessment);
+        change.Case.Version = change.Version;
         repository.SaveCase(change.Case, actorUserId, actorName, "Получено с сервера", "Синхронизация с Компас оценка Server");
         return true;
     }

@@ -74,6 +74,7 @@ internal partial class MainWindow : Window
         chatTimer.Tick += async (_, _) => await RefreshChatBadgeAsync();
         Loaded += async (_, _) =>
         {
+            await SynchronizeCasesAsync();
             await RefreshDashboardAsync();
             await RefreshChatBadgeAsync();
             chatTimer.Start();
@@ -142,8 +143,25 @@ internal partial class MainWindow : Window
     private MailboxView CreateMailbox()
     {
         var mailbox = new MailboxView(() => WindowsDpapiBraverioServerCredentialStore.StoredSession()!, identity, session);
-        mailbox.RequestCreated += async (_, _) => await AfterDataChangedAsync();
+        mailbox.RequestCreated += async (_, _) =>
+        {
+            await SynchronizeCasesAsync();
+            await AfterDataChangedAsync();
+        };
         return mailbox;
+    }
+
+    /// <summary>
+    /// With a stored server session, the server's request cases (requests made from mail, tasks
+    /// assigned on another computer) come into the local store; a failed exchange is logged and
+    /// the window goes on with the local data.
+    /// </summary>
+    private async Task SynchronizeCasesAsync()
+    {
+        var credentials = WindowsDpapiBraverioServerCredentialStore.StoredSession();
+        if (credentials == null) return;
+        try { await new BraverioServerSyncService(assessments, CurrentUser.Id, CurrentUser.FullName, serverClient).SynchronizeAsync(credentials); }
+        catch (Exception exception) { AppLog.Warning("Case synchronization failed", exception); }
     }
 
     private NativeWorkspaceView Workspace()

@@ -30,7 +30,7 @@ internal sealed class WorkflowCaseWindow : Window
     readonly TextBlock title=new(), completeness=new();
     readonly TextBox customer=new(), phone=new(), email=new(), review=new(){AcceptsReturn=true,MinHeight=74,TextWrapping=TextWrapping.Wrap};
     readonly DataGrid documents=new(){AutoGenerateColumns=false,IsReadOnly=true}, events=new(){AutoGenerateColumns=false,IsReadOnly=true};
-    readonly ComboBox source=new(), appraiser=new();
+    readonly ComboBox source=new(), appraiser=new(), kind=new(){ItemsSource=Enum.GetValues<CaseDocumentKind>(),SelectedItem=CaseDocumentKind.Other,MinWidth=150,Margin=new Thickness(8,0,0,0)};
     readonly DatePicker dueDate=new();
     readonly Button assignButton,acceptButton;
     public WorkflowCaseWindow(AssessmentRepository sharedRepository,string selectedCaseId,string currentUserId,string currentUserName,bool reviewer,bool assignTasks,IList<User> assignableUsers){
@@ -59,7 +59,7 @@ internal sealed class WorkflowCaseWindow : Window
     }
     Grid Files(){
         var panel=new Grid{Margin=new Thickness(12)};panel.RowDefinitions.Add(new(){Height=GridLength.Auto});panel.RowDefinitions.Add(new());
-        var buttons=new WrapPanel{Margin=new Thickness(0,0,0,10)};buttons.Children.Add(Button("＋ Добавить документы",AddDocuments));buttons.Children.Add(Button("Открыть",OpenDocument));buttons.Children.Add(Button("Удалить",DeleteDocument));panel.Children.Add(buttons);Grid.SetRow(documents,1);panel.Children.Add(documents);
+        var buttons=new WrapPanel{Margin=new Thickness(0,0,0,10)};buttons.Children.Add(kind);buttons.Children.Add(Button("＋ Добавить документы",AddDocuments));buttons.Children.Add(Button("Открыть",OpenDocument));buttons.Children.Add(Button("Удалить",DeleteDocument));panel.Children.Add(buttons);Grid.SetRow(documents,1);panel.Children.Add(documents);
         return panel;
     }
     void DocumentsColumns(){documents.Columns.Add(new DataGridTextColumn{Header="Категория",Binding=new System.Windows.Data.Binding("Kind"),Width=150});documents.Columns.Add(new DataGridTextColumn{Header="Файл",Binding=new System.Windows.Data.Binding("FileName"),Width=new DataGridLength(1,DataGridLengthUnitType.Star)});documents.Columns.Add(new DataGridTextColumn{Header="Размер",Binding=new System.Windows.Data.Binding("SizeBytes"),Width=110});documents.Columns.Add(new DataGridTextColumn{Header="Добавлен",Binding=new System.Windows.Data.Binding("AddedAt") { StringFormat = "dd.MM.yyyy HH:mm" },Width=150});}
@@ -133,13 +133,14 @@ internal sealed class WorkflowCaseWindow : Window
         // Files are stored beside the database in a per-case folder, so StoredPath points into
         // that folder, not at the user's original file.
         var folder=Path.Combine(Path.GetDirectoryName(repository.DatabasePath),"case-files",value.Id);Directory.CreateDirectory(folder);
+        // Non-image files take the kind chosen beside the button.
         foreach(string source in dialog.FileNames)
         {
             // Photo status is decided by extension alone, case-insensitively, so "IMG.JPG" counts
             // as a photo; the file is copied before the record is added, so a failed AddDocument
             // leaves the copied file on disk.
             string target=Unique(folder,Path.GetFileName(source));File.Copy(source,target,false);var info=new FileInfo(target);string[] images=[".jpg",".jpeg",".png",".tif",".tiff"];bool photo=images.Contains(info.Extension.ToLowerInvariant());
-            workflow.AddDocument(new CaseDocument{ValuationCaseId=value.Id,Kind=photo?CaseDocumentKind.PhotoExterior:CaseDocumentKind.Other,FileName=info.Name,StoredPath=target,SizeBytes=info.Length,AddedBy=actorId,IsPhoto=photo},actorId,actorName);
+            workflow.AddDocument(new CaseDocument{ValuationCaseId=value.Id,Kind=photo?CaseDocumentKind.PhotoExterior:(CaseDocumentKind)kind.SelectedItem,FileName=info.Name,StoredPath=target,SizeBytes=info.Length,AddedBy=actorId,IsPhoto=photo},actorId,actorName);
         }
         Reload();
     }

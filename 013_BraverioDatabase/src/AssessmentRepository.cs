@@ -94,11 +94,15 @@ public sealed class AssessmentRepository : IAssessmentRepository, IValuationCase
 
     public IList<AssessmentSummary> List(int limit, int offset) => ListForUser(null, true, limit, offset);
 
+    /// <summary>
+    /// Without includeAll, the cards the user owns and those whose case is assigned to the user.
+    /// </summary>
     [MethodImpl(MethodImplOptions.Synchronized)]
     public IList<AssessmentSummary> ListForUser(string? userId, bool includeAll, int limit, int offset)
     {
         Initialize();
-        return Read<Assessment>("SELECT data FROM assessments WHERE $all=1 OR owner_user_id=$user ORDER BY modified_at DESC LIMIT $limit OFFSET $offset",
+        return Read<Assessment>("SELECT data FROM assessments WHERE $all=1 OR owner_user_id=$user OR id IN (SELECT assessment_id FROM valuation_cases WHERE assigned_to=$user) " +
+            "ORDER BY modified_at DESC LIMIT $limit OFFSET $offset",
                 ("$all", includeAll ? 1 : 0), ("$user", userId), ("$limit", limit), ("$offset", offset))
             .Select(x => new AssessmentSummary
             {
@@ -125,7 +129,8 @@ public sealed class AssessmentRepository : IAssessmentRepository, IValuationCase
 
     /// <summary>
     /// Stores the case and logs the action; the event carries the statuses only when the status
-    /// changed. The linked card takes the case's status label, which the dashboard counts by.
+    /// changed. The version goes up by one, or stays at a higher one the case brings (a server's).
+    /// The linked card takes the case's status label, which the dashboard counts by.
     /// </summary>
     [MethodImpl(MethodImplOptions.Synchronized)]
     public void SaveCase(ValuationCase value, string actorUserId, string actorName, string action, string details)
@@ -133,7 +138,7 @@ public sealed class AssessmentRepository : IAssessmentRepository, IValuationCase
         if (value == null) throw new ArgumentNullException(nameof(value));
         Initialize();
         var existing = Read<ValuationCase>("SELECT data FROM valuation_cases WHERE id=$id", ("$id", value.Id)).FirstOrDefault();
-        value.Version = (existing?.Version ?? 0) + 1;
+        value.Version = Math.Max(value.Version, (existing?.Version ?? 0) + 1);
         value.ModifiedAt = DateTime.Now;
         InTransaction(() =>
         {

@@ -144,7 +144,7 @@ public sealed class ServerTests : IDisposable
         Assert.Equal((1, 1, 1), (result.Pushed, result.Pulled, result.Conflicts));
         Assert.Contains(localCase.Id, server.Requests.First(x => x.Method == "POST").Text);
         var pulled = repository.GetCaseByAssessment(mailCard.Id)!;
-        Assert.Equal(("ПОЧТА-1", "Назначена"), (pulled.Number, repository.Get(mailCard.Id)!.Status));
+        Assert.Equal(("ПОЧТА-1", "Назначена", 3L), (pulled.Number, repository.Get(mailCard.Id)!.Status, pulled.Version));
 
         // Nothing changed on either side since: nothing moves.
         var again = await new BraverioServerSyncService(repository, "u1", "Тест", new BraverioServerClient()).SynchronizeAsync(server.Session());

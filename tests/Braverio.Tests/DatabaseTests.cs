@@ -68,6 +68,7 @@ public sealed class DatabaseTests : IDisposable
         Assert.Equal(1, (await dashboard.LoadAsync(chief)).NewTasks);
 
         workflow.Assign(value, appraiser.Id, appraiser.FullName, DateTime.Today.AddDays(3), chief.Id, chief.FullName);
+        Assert.Equal(house.Id, Assert.Single((await dashboard.LoadAsync(appraiser)).Items).Id);
         Assert.Throws<UnauthorizedAccessException>(() => workflow.Accept(value, chief.Id, chief.FullName));
         workflow.Accept(value, appraiser.Id, appraiser.FullName);
         Assert.Equal(appraiser.Id, value.InspectorUserId);
