@@ -41,8 +41,8 @@ public sealed class SqliteUserRepository : IUserRepository, IDisposable
     [MethodImpl(MethodImplOptions.Synchronized)]
     public void Initialize()
     {
-        // Initialize is idempotent. Once the handle is set, later calls return at once, which is
-        // why every public method can call it first.
+        // Initialize is idempotent. The handle stays set only once setup has run through, so later
+        // calls return at once, which is why every public method can call it first.
         if (database != IntPtr.Zero)
         {
             return;
@@ -54,40 +54,48 @@ public sealed class SqliteUserRepository : IUserRepository, IDisposable
             Directory.CreateDirectory(directory);
         }
 
-        // If opening fails, the handle is still zero when Check runs, so the message carries only
-        // the numeric code and not sqlite3_errmsg text.
-        Check(Native.sqlite3_open16(databasePath, out database));
-        Execute("PRAGMA journal_mode=WAL");
-        Execute("PRAGMA synchronous=NORMAL");
-        Execute("PRAGMA foreign_keys=ON");
-        // mmap_size is 268435456 bytes, which is 256 MiB. The negative cache_size below is in KiB,
-        // so -65536 also comes to 64 MiB of page cache.
-        Execute("PRAGMA mmap_size=268435456");
-        Execute("PRAGMA temp_store=MEMORY");
-        Execute("PRAGMA cache_size=-65536");
-        Execute("PRAGMA wal_autocheckpoint=1000");
-        Execute("CREATE TABLE IF NOT EXISTS roles (id TEXT PRIMARY KEY, name TEXT NOT NULL)");
-        Execute("CREATE TABLE IF NOT EXISTS permissions (id TEXT PRIMARY KEY, name TEXT NOT NULL)");
-        // Foreign keys were switched on above, so role_permissions rows must name an existing role
-        // and permission. That is why seeding inserts permissions before roles and links.
-        Execute("CREATE TABLE IF NOT EXISTS role_permissions (role_id TEXT NOT NULL REFERENCES roles(id), permission_id TEXT NOT NULL REFERENCES permissions(id), PRIMARY KEY(role_id,permission_id))");
-        // COLLATE NOCASE on username makes the UNIQUE rule and the WHERE username=? lookups ignore
-        // letter case. For example "admin" and "Admin" collide.
-        Execute("CREATE TABLE IF NOT EXISTS users (id TEXT PRIMARY KEY, full_name TEXT NOT NULL, job_title TEXT, department TEXT, phone TEXT, email TEXT, username TEXT NOT NULL UNIQUE COLLATE NOCASE, role_id TEXT NOT NULL REFERENCES roles(id), status INTEGER NOT NULL, created_at TEXT NOT NULL, last_login_at TEXT, password_hash TEXT NOT NULL, password_salt TEXT NOT NULL, password_iterations INTEGER NOT NULL)");
-        // These ALTERs add columns to databases made before the name parts and birth date existed.
-        // On a database that already has a column, the error is swallowed, so running them again
-        // does no harm.
-        TryExecute("ALTER TABLE users ADD COLUMN last_name TEXT");
-        TryExecute("ALTER TABLE users ADD COLUMN first_name TEXT");
-        TryExecute("ALTER TABLE users ADD COLUMN middle_name TEXT");
-        TryExecute("ALTER TABLE users ADD COLUMN birth_date TEXT");
-        Execute("CREATE TABLE IF NOT EXISTS audit_events (id TEXT PRIMARY KEY, user_id TEXT, occurred_at TEXT NOT NULL, action TEXT NOT NULL, object_type TEXT, object_id TEXT, old_value TEXT, new_value TEXT, session_id TEXT)");
-        Execute("CREATE INDEX IF NOT EXISTS ix_users_username ON users(username)");
-        Execute("CREATE INDEX IF NOT EXISTS ix_audit_time ON audit_events(occurred_at DESC)");
-        SeedRolesAndPermissions();
-        // Runs on every Initialize and moves only the account named Admin, any case, from
-        // Administrator to ChiefAdministrator. An Admin account on any other role is left alone.
-        Execute("UPDATE users SET role_id=" + Q("ChiefAdministrator") + ",job_title='Главный администратор системы' WHERE username='Admin' COLLATE NOCASE AND role_id=" + Q("Administrator"));
+        // A failed open still usually leaves a handle, so Check reports sqlite3_errmsg text. Any
+        // failure from here on closes the handle again, so the next call starts over.
+        try
+        {
+            Check(Native.sqlite3_open16(databasePath, out database));
+            Execute("PRAGMA journal_mode=WAL");
+            Execute("PRAGMA synchronous=NORMAL");
+            Execute("PRAGMA foreign_keys=ON");
+            // mmap_size is 268435456 bytes, which is 256 MiB. The negative cache_size below is in KiB,
+            // so -65536 also comes to 64 MiB of page cache.
+            Execute("PRAGMA mmap_size=268435456");
+            Execute("PRAGMA temp_store=MEMORY");
+            Execute("PRAGMA cache_size=-65536");
+            Execute("PRAGMA wal_autocheckpoint=1000");
+            Execute("CREATE TABLE IF NOT EXISTS roles (id TEXT PRIMARY KEY, name TEXT NOT NULL)");
+            Execute("CREATE TABLE IF NOT EXISTS permissions (id TEXT PRIMARY KEY, name TEXT NOT NULL)");
+            // Foreign keys were switched on above, so role_permissions rows must name an existing role
+            // and permission. That is why seeding inserts permissions before roles and links.
+            Execute("CREATE TABLE IF NOT EXISTS role_permissions (role_id TEXT NOT NULL REFERENCES roles(id), permission_id TEXT NOT NULL REFERENCES permissions(id), PRIMARY KEY(role_id,permission_id))");
+            // COLLATE NOCASE on username makes the UNIQUE rule and the WHERE username=? lookups ignore
+            // letter case. For example "admin" and "Admin" collide.
+            Execute("CREATE TABLE IF NOT EXISTS users (id TEXT PRIMARY KEY, full_name TEXT NOT NULL, job_title TEXT, department TEXT, phone TEXT, email TEXT, username TEXT NOT NULL UNIQUE COLLATE NOCASE, role_id TEXT NOT NULL REFERENCES roles(id), status INTEGER NOT NULL, created_at TEXT NOT NULL, last_login_at TEXT, password_hash TEXT NOT NULL, password_salt TEXT NOT NULL, password_iterations INTEGER NOT NULL)");
+            // These ALTERs add columns to databases made before the name parts and birth date existed.
+            // On a database that already has a column, the error is swallowed, so running them again
+            // does no harm.
+            TryExecute("ALTER TABLE users ADD COLUMN last_name TEXT");
+            TryExecute("ALTER TABLE users ADD COLUMN first_name TEXT");
+            TryExecute("ALTER TABLE users ADD COLUMN middle_name TEXT");
+            TryExecute("ALTER TABLE users ADD COLUMN birth_date TEXT");
+            Execute("CREATE TABLE IF NOT EXISTS audit_events (id TEXT PRIMARY KEY, user_id TEXT, occurred_at TEXT NOT NULL, action TEXT NOT NULL, object_type TEXT, object_id TEXT, old_value TEXT, new_value TEXT, session_id TEXT)");
+            Execute("CREATE INDEX IF NOT EXISTS ix_users_username ON users(username)");
+            Execute("CREATE INDEX IF NOT EXISTS ix_audit_time ON audit_events(occurred_at DESC)");
+            SeedRolesAndPermissions();
+            // Runs on every Initialize and moves only the account named Admin, any case, from
+            // Administrator to ChiefAdministrator. An Admin account on any other role is left alone.
+            Execute("UPDATE users SET role_id=" + Q("ChiefAdministrator") + ",job_title='Главный администратор системы' WHERE username='Admin' COLLATE NOCASE AND role_id=" + Q("Administrator"));
+        }
+        catch
+        {
+            Dispose();
+            throw;
+        }
     }
 
     [MethodImpl(MethodImplOptions.Synchronized)]

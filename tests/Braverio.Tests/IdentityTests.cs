@@ -64,5 +64,13 @@ public sealed class IdentityTests : IDisposable
         repository.Dispose();
         using var reopened = new SqliteUserRepository(path);
         Assert.Equal("ChiefAdministrator", new IdentityService(reopened).SignIn("Admin", "Legacy!2345").User.RoleId);
+
+        // A store that failed to open (here a file that is no database) opens afresh once the file is gone.
+        var broken = TestSupport.TempFile(".db");
+        File.WriteAllText(broken, "Это не база данных SQLite, а обычный текстовый файл.");
+        using var store = new SqliteUserRepository(broken);
+        Assert.Throws<InvalidOperationException>(store.Initialize);
+        File.Delete(broken);
+        Assert.Equal(0, store.CountUsers());
     }
 }
