@@ -63,7 +63,8 @@ public sealed class DuplicateDetector
     private static double Confidence(MarketProperty a, MarketProperty b)
     {
         if (a is null || b is null) return 0;
-        if (string.Equals(a.Source, b.Source, StringComparison.OrdinalIgnoreCase)
+        // A merged listing's joined source list starts with its own site, the one its id is from.
+        if (string.Equals(a.Source?.Split(" + ")[0], b.Source, StringComparison.OrdinalIgnoreCase)
             && string.Equals(a.SourceId, b.SourceId, StringComparison.OrdinalIgnoreCase)) return 1;
         // A normalized address counts as an exact match only when it is longer than 5 characters,
         // so short or empty addresses fall back to word overlap.
