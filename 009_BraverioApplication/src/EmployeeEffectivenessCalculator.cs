@@ -68,16 +68,16 @@ public static class EmployeeEffectivenessCalculator
             {
                 deadlineSamples++;
                 // Only calendar dates are compared, so finishing at any time on the due day counts
-                // as on time.
+                // as on time. A late case reopened since is counted below among the active ones.
                 if (completion.OccurredAt.Date <= value.DueDate.Value.Date) onTime++;
-                else overdue++;
+                else if (IsTerminal(value.Status)) overdue++;
             }
             // A completion logged before acceptance is left out, so cycle times are never
             // negative.
             if (acceptedAt != null && completion.OccurredAt >= acceptedAt.Value)
                 cycleTimes.Add(completion.OccurredAt - acceptedAt.Value);
         }
-        // Late finished cases were counted above. This adds active cases whose due date is
+        // Late finished cases still closed were counted above. This adds active cases whose due date is
         // strictly before today; a case due today is not yet overdue.
         overdue += active.Count(x => x.DueDate != null && x.DueDate.Value.Date < today);
         return new EmployeeEffectivenessRow

@@ -76,6 +76,8 @@ public sealed class WorkflowService : IWorkflowService
 
     public void Approve(ValuationCase value, string actorUserId, string actorName, string comment)
     {
+        if (value.Status != ValuationWorkflowStatus.UnderReview)
+            throw new InvalidOperationException("Утвердить можно только отчёт, переданный на проверку.");
         value.Status = ValuationWorkflowStatus.Approved;
         value.ApprovedBy = actorUserId;
         value.ReviewComment = comment ?? "";
