@@ -75,11 +75,12 @@ sealed class AssessmentEditorWindow : Window
         var panel = new StackPanel { Margin = new Thickness(8, 0, 8, 14) }; panel.Children.Add(Label(caption)); control.MinHeight = 42; panel.Children.Add(control); Grid.SetRow(panel, row); Grid.SetColumn(panel, column); grid.Children.Add(panel);
     }
     /// <summary>
-    /// Tries the user's culture first, then the invariant one, so "12,5" and "12.5" both parse.
-    /// Text that fails both, or an empty box, yields null rather than an error, so bad numbers are
-    /// silently left unset.
+    /// Tries the user's culture first, then the invariant one with a comma read as the decimal
+    /// point, so "12,5" and "12.5" both parse. Group separators are not accepted, so neither is
+    /// read as one. Text that fails both, or an empty box, yields null rather than an error, so
+    /// bad numbers are silently left unset.
     /// </summary>
-    private static double? Number(string value) => double.TryParse(value, NumberStyles.Any, CultureInfo.CurrentCulture, out var i) || double.TryParse(value, NumberStyles.Any, CultureInfo.InvariantCulture, out i) ? i : null;
+    private static double? Number(string value) => double.TryParse(value, NumberStyles.Float, CultureInfo.CurrentCulture, out var i) || double.TryParse(value?.Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out i) ? i : null;
     private void SaveClick(object sender, RoutedEventArgs e)
     {
         // Only the type and address are required; the editable type box is checked by its text, so
@@ -95,9 +96,10 @@ sealed class AssessmentEditorWindow : Window
         // The case is assigned to the user who creates it and starts in the New state; Source
         // takes the selected item, which is null when nothing is selected.
         var @case = new ValuationCase { AssessmentId = saved.Id, Number = saved.Number, Title = saved.PropertyType, Address = saved.Address, PropertyType = saved.PropertyType, Status = ValuationWorkflowStatus.New, CreatedBy = userId, AssignedTo = userId, CustomerName = customer.Text.Trim(), CustomerPhone = phone.Text.Trim(), CustomerEmail = email.Text.Trim(), Source = System.Convert.ToString(source.SelectedItem), DueDate = dueDate.SelectedDate };
-        // A save failure here throws before DialogResult is set, so the window stays open, but the
-        // assessment saved above is already stored.
-        repository.SaveCase(@case, userId, userName, "Создана входящая заявка", "Нативная WPF-форма");
+        // A save failure here removes the assessment saved above again and throws before
+        // DialogResult is set, so the window stays open and a retry stores only one.
+        try { repository.SaveCase(@case, userId, userName, "Создана входящая заявка", "Нативная WPF-форма"); }
+        catch { repository.Delete(saved.Id); throw; }
         DialogResult = true;
     }
 }

@@ -248,6 +248,10 @@ internal sealed class BraverioServerClient
         {
             return Result(BraverioServerConnectionState.NotConfigured, ex.Message);
         }
+        catch (JsonException)
+        {
+            return Result(BraverioServerConnectionState.ServiceUnavailable, "Сервер вернул повреждённый ответ");
+        }
     }
 
     public async Task<ServerClientConfiguration> GetClientConfigurationAsync(

@@ -28,10 +28,15 @@ internal partial class ChatAccessWindow : Window
                 .OrderBy(user => user.FullName)
                 .ToList();
             var restrictions = await client.GetChatRestrictionsAsync(credentials, timeout.Token);
+            // The new lists drop the selection, so the chosen pair is found again by id.
+            var senderId = (SenderBox.SelectedItem as ServerUserInfo)?.Id;
+            var recipientId = (RecipientBox.SelectedItem as ServerUserInfo)?.Id;
             SenderBox.ItemsSource = users;
             RecipientBox.ItemsSource = users;
+            SenderBox.SelectedItem = users.FirstOrDefault(user => user.Id == senderId);
+            RecipientBox.SelectedItem = users.FirstOrDefault(user => user.Id == recipientId);
             RestrictionsList.ItemsSource = restrictions;
-            // Preselects two different users when at least two exist.
+            // Otherwise preselects two different users when at least two exist.
             if (SenderBox.SelectedIndex < 0 && users.Count > 0) SenderBox.SelectedIndex = 0;
             if (RecipientBox.SelectedIndex < 0 && users.Count > 1) RecipientBox.SelectedIndex = 1;
             StatusText.Text = restrictions.Count == 0

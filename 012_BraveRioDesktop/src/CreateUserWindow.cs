@@ -25,7 +25,7 @@ namespace BraveRio.Desktop
             existingUser = userToEdit;
             // Roles are plain id/label pairs; the combo binds Id as SelectedValue and shows Name.
             // Director and Administrator are offered only when the acting user is
-            // ChiefAdministrator.
+            // ChiefAdministrator, or below as the edited user's own role.
             var roles = new List<RoleChoice>
             {
                 new RoleChoice("Appraiser", "Оценщик"),
@@ -66,11 +66,13 @@ namespace BraveRio.Desktop
                 UserName.IsEnabled = false;
                 Password.IsEnabled = false;
                 Confirmation.IsEnabled = false;
-                if (existingUser.RoleId == "ChiefAdministrator")
+                if (!roles.Any(x => x.Id == existingUser.RoleId))
                 {
-                    // Added only when editing an existing chief administrator, so SelectedValue
-                    // below can match its RoleId; without it the combo would show no selection.
-                    roles.Insert(0, new RoleChoice("ChiefAdministrator", "Главный администратор"));
+                    // Added only when the edited user's role is not offered above (a chief
+                    // administrator, or a director or administrator edited by an administrator who
+                    // is not chief), so SelectedValue below can match its RoleId; without it the
+                    // combo would show no selection.
+                    roles.Insert(0, new RoleChoice(existingUser.RoleId, SystemRoles.Russian(existingUser.RoleId)));
                 }
 
                 // The list was already handed to ItemsSource and List<T> raises no change

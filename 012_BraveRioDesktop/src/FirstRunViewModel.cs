@@ -46,10 +46,10 @@ internal sealed class FirstRunViewModel : ViewModelBase
                 throw new ArgumentException("Пароли не совпадают.");
             }
 
-            // The FullName and UserName properties are not used here; the account is always
-            // created as "Admin", and the sign-in below must use the same login.
-            identity.CreateInitialAdministrator("Администратор", "Admin", password);
-            Session = identity.SignIn("Admin", password);
+            // The account is created under the entered name and login, and the sign-in below
+            // uses that same login.
+            identity.CreateInitialAdministrator(FullName, UserName, password);
+            Session = identity.SignIn(UserName, password);
             return true;
         }
         catch (Exception exception)

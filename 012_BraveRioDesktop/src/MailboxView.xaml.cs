@@ -48,6 +48,7 @@ namespace BraveRio.Desktop
         private int totalMessages;
         private bool loaded;
         private bool fillingAccount;
+        private string? followedEmail;
         private bool busy;
         private bool previewMode;
         private bool appraisersAvailable;
@@ -481,10 +482,12 @@ namespace BraveRio.Desktop
         {
             if (fillingAccount || EmailBox == null || UsernameBox == null)
                 return;
-            // The login follows the address only while it is empty or still equals the stored
-            // login. Once the user types a different login, later address edits leave it alone.
-            if (string.IsNullOrWhiteSpace(UsernameBox.Text) || string.Equals(UsernameBox.Text, currentAccount?.Username, StringComparison.OrdinalIgnoreCase))
-                UsernameBox.Text = EmailBox.Text.Trim();
+            // The login follows the address only while it is empty, still equals the stored login,
+            // or still equals the address it last followed. Once the user types a different login,
+            // later address edits leave it alone.
+            if (string.IsNullOrWhiteSpace(UsernameBox.Text) || string.Equals(UsernameBox.Text, currentAccount?.Username, StringComparison.OrdinalIgnoreCase)
+                || string.Equals(UsernameBox.Text, followedEmail, StringComparison.OrdinalIgnoreCase))
+                UsernameBox.Text = followedEmail = EmailBox.Text.Trim();
         }
 
         private void SecurityChanged(object sender, SelectionChangedEventArgs e)
@@ -653,6 +656,10 @@ namespace BraveRio.Desktop
             if (previewMode)
                 return;
             if (!(MessagesList.SelectedItem is MailMessageSummary selected))
+                return;
+            // Rebinding the list after a sync or "load more" selects the open message again; a
+            // draft prepared for it is kept rather than discarded by showing it anew.
+            if (currentDraft != null && string.Equals(currentMessage?.Id, selected.Id, StringComparison.OrdinalIgnoreCase))
                 return;
             SetBusy(true, "Открываем письмо…");
             try
@@ -828,10 +835,10 @@ namespace BraveRio.Desktop
                     DueDate = new DateTimeOffset(dueLocal.Year, dueLocal.Month, dueLocal.Day, 12, 0, 0, TimeSpan.Zero)
                 };
                 var result = await mailClient.CreateRequestAsync(Credentials(), currentMessage.Id, request, lifetime.Token);
-                // The message is marked read after the request is created. If that call fails, the
-                // request already exists but the local links below are not set, so this view still
-                // allows another create.
-                await mailClient.MarkReadAsync(Credentials(), currentMessage.Id, lifetime.Token);
+                // The message is marked read after the request is created. That call failing is
+                // only logged: the request already exists, so the links below are still set.
+                try { await mailClient.MarkReadAsync(Credentials(), currentMessage.Id, lifetime.Token); }
+                catch (Exception ex) { AppLog.Warning("Unable to mark the mail message read after creating a request", ex); }
                 currentMessage.LinkedAssessmentId = result.AssessmentId;
                 currentMessage.LinkedWorkflowId = result.WorkflowId;
                 PrepareDraftButton.IsEnabled = false;
@@ -852,9 +859,9 @@ namespace BraveRio.Desktop
         {
             if (currentMessage == null || !(sender is Button button) || !(button.Tag is MailAttachmentInfo attachment))
                 return;
-            // The extension is checked from the listed name before download, and the downloaded
-            // name is given the same extension as a fallback. An empty or missing name yields ""
-            // and is rejected by the set.
+            // The extension is checked from the listed name before download, and the written file
+            // always carries that extension, whatever the downloaded name says. An empty or
+            // missing name yields "" and is rejected by the set.
             string extension = Path.GetExtension(attachment.FileName ?? "");
             if (!SafeAttachmentExtensions.Contains(extension))
             {
@@ -868,7 +875,7 @@ namespace BraveRio.Desktop
             {
                 var file = await mailClient.DownloadAttachmentAsync(Credentials(), currentMessage.Id, attachment, lifetime.Token);
                 Directory.CreateDirectory(previewDirectory);
-                string name = SafeFileName(file.FileName, extension);
+                string name = Path.ChangeExtension(SafeFileName(file.FileName, extension), extension);
                 // A fresh GUID prefix gives every download its own path, so opening the same
                 // attachment twice never overwrites a file another program may still hold open.
                 string path = Path.Combine(previewDirectory, Guid.NewGuid().ToString("N") + "-" + name);

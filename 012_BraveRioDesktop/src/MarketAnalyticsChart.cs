@@ -29,11 +29,11 @@ internal sealed class MarketAnalyticsChart : FrameworkElement
         Brush accentBrush = (Brush)FindResource("AccentBrush");
         Typeface regular = new Typeface(new FontFamily("Segoe UI Variable Text, Segoe UI"), FontStyles.Normal, FontWeights.Normal, FontStretches.Normal);
         Typeface semiBold = new Typeface(new FontFamily("Segoe UI Variable Text, Segoe UI"), FontStyles.Normal, FontWeights.SemiBold, FontStretches.Normal);
-        // Listings without a positive price per square metre are left out. Blank type names share
-        // one group. The seven largest groups are kept.
+        // Listings without a positive price per square metre are left out. Missing and blank type
+        // names share one group. The seven largest groups are kept.
         Dictionary<string, double> averages = items
             .Where(x => x.Property.PricePerSquareMeter > 0)
-            .GroupBy(x => string.IsNullOrWhiteSpace(x.PropertyType) ? "Другие" : x.PropertyType)
+            .GroupBy(x => string.IsNullOrWhiteSpace(x.Property.PropertyType) ? "Другие" : x.PropertyType)
             .OrderByDescending(x => x.Count())
             .Take(7)
             .ToDictionary(x => x.Key, x => x.Average(y => y.Property.PricePerSquareMeter));

@@ -360,8 +360,8 @@ public partial class VasilisaAssistantPanel : UserControl, IDisposable
             SetBusy(true);
             try
             {
-                await ReplyAsync($"Открываю рынок и ищу аналоги по адресу: {command.Address}.");
-                SetState(VasilisaAssistantState.Idle, "Готова помочь");
+                if (await ReplyAsync($"Открываю рынок и ищу аналоги по адресу: {command.Address}."))
+                    SetState(VasilisaAssistantState.Idle, "Готова помочь");
             }
             finally
             {
@@ -379,8 +379,8 @@ public partial class VasilisaAssistantPanel : UserControl, IDisposable
                 text,
                 history,
                 lifetime.Token);
-            await ReplyAsync(reply);
-            SetState(VasilisaAssistantState.Idle, "Готова помочь");
+            if (await ReplyAsync(reply))
+                SetState(VasilisaAssistantState.Idle, "Готова помочь");
         }
         catch (OperationCanceledException) when (lifetime.IsCancellationRequested)
         {
@@ -403,17 +403,19 @@ public partial class VasilisaAssistantPanel : UserControl, IDisposable
         }
     }
 
-    private async Task ReplyAsync(string text)
+    private async Task<bool> ReplyAsync(string text)
     {
         AddMessage(false, "Василиса", text);
         SetState(VasilisaAssistantState.Speaking, "Отвечаю…");
         // SpeakAsync receives the wake listener, and a false result means speech was not played.
-        // The text is already in the dialog either way.
+        // The text is already in the dialog either way; the result goes back to the caller, which
+        // keeps this status when speech failed.
         var spoke = await voice.SpeakAsync(text, wakeWordListener);
         if (!spoke)
         {
             SetState(VasilisaAssistantState.Idle, "Ответ показан · озвучивание недоступно");
         }
+        return spoke;
     }
 
     private void AddMessage(bool isUser, string author, string text)

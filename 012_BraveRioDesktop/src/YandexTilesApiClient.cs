@@ -100,14 +100,14 @@ internal sealed class YandexTilesApiClient
         if (Cache.TryGetValue(cacheKey, out var cached))
             return cached;
 
-        // The first caller's key and token are captured; later callers for the same tile share
-        // that task, including its cancellation or failure.
+        // The first caller's key is captured; later callers for the same tile share that task,
+        // including its failure. Each caller's token ends only its own wait, not the download.
         var request = InFlight.GetOrAdd(cacheKey, _ => new Lazy<Task<byte[]>>(
-            () => DownloadTileAsync(apiKey, x, y, z, scale, cancellationToken),
+            () => DownloadTileAsync(apiKey, x, y, z, scale, CancellationToken.None),
             LazyThreadSafetyMode.ExecutionAndPublication));
         try
         {
-            return await request.Value.ConfigureAwait(false);
+            return await request.Value.WaitAsync(cancellationToken).ConfigureAwait(false);
         }
         finally
         {

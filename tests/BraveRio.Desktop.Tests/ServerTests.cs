@@ -42,6 +42,15 @@ public sealed class ServerTests : IDisposable
     }
 
     [Fact]
+    public void FirstRunCreatesTheChiefUnderTheEnteredNameAndLogin()
+    {
+        using var users = new SqliteUserRepository(TestSupport.TempFile(".db"));
+        var firstRun = new FirstRunViewModel(new IdentityService(users)) { FullName = "Иванова Анна Сергеевна", UserName = "ivanova" };
+        Assert.True(firstRun.Create("Chief!2345", "Chief!2345"));
+        Assert.Equal(("ivanova", "Иванова Анна Сергеевна", SystemRoles.ChiefAdministrator), (firstRun.Session!.User.UserName, firstRun.Session.User.FullName, firstRun.Session.User.RoleId));
+    }
+
+    [Fact]
     public async Task MarketSyncUploadsTheLocalBaseOnceAndStoresTheSharedOne()
     {
         var shared = new MarketProperty { Source = "ЦИАН", SourceId = "C-9", Address = "Москва, Тверская 9", PropertyType = "Квартира", Area = 48, OfferPrice = 15_000_000, Latitude = 55.76, Longitude = 37.61 };
