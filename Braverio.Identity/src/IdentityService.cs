@@ -4,10 +4,10 @@ public sealed class IdentityService : IIdentityService
 {
     private readonly IUserRepository repository;
 
-    public IdentityService(IUserRepository source)
+    public IdentityService(IUserRepository repository)
     {
-        repository = source ?? throw new ArgumentNullException(nameof(source));
-        repository.Initialize();
+        this.repository = repository ?? throw new ArgumentNullException(nameof(repository));
+        this.repository.Initialize();
     }
 
     /// <summary>
@@ -108,7 +108,7 @@ public sealed class IdentityService : IIdentityService
             roleId = SystemRoles.Appraiser;
 
         var user = repository.FindByUserName(login);
-        var password_credential = updateOfflinePassword ? PasswordSecurity.Hash(password!) : null;
+        var credential = updateOfflinePassword ? PasswordSecurity.Hash(password!) : null;
         // "Ivanov Ivan Petrovich Jr" gives LastName "Ivanov", FirstName "Ivan", MiddleName
         // "Petrovich Jr".
         var pieces = displayName.Split(' ', StringSplitOptions.RemoveEmptyEntries);
@@ -126,9 +126,9 @@ public sealed class IdentityService : IIdentityService
                 RoleId = roleId,
                 Status = UserStatus.Active,
                 CreatedAt = DateTime.Now,
-                PasswordHash = password_credential?.Hash ?? "",
-                PasswordSalt = password_credential?.Salt ?? "",
-                PasswordIterations = password_credential?.Iterations ?? 0
+                PasswordHash = credential?.Hash ?? "",
+                PasswordSalt = credential?.Salt ?? "",
+                PasswordIterations = credential?.Iterations ?? 0
             };
             repository.CreateUser(user);
         }
@@ -144,11 +144,11 @@ public sealed class IdentityService : IIdentityService
             // The server's answer overrides local state, so a locally blocked or dismissed account
             // becomes Active again here.
             user.Status = UserStatus.Active;
-            if (password_credential is not null)
+            if (credential is not null)
             {
-                user.PasswordHash = password_credential.Hash;
-                user.PasswordSalt = password_credential.Salt;
-                user.PasswordIterations = password_credential.Iterations;
+                user.PasswordHash = credential.Hash;
+                user.PasswordSalt = credential.Salt;
+                user.PasswordIterations = credential.Iterations;
             }
             repository.UpdateUser(user);
         }

@@ -20,7 +20,7 @@ public sealed class SqliteUserRepository : IUserRepository, IDisposable
     private readonly string databasePath;
     private IntPtr database;
     /// <summary>
-    /// Holds the values queued by Q and P for the next Prepare call. It is per thread, so a value
+    /// Holds the values queued by TextParameter and Parameter for the next Prepare call. It is per thread, so a value
     /// queued on one thread is never bound into another thread's statement.
     /// </summary>
     private readonly ThreadLocal<List<object>> parameters = new ThreadLocal<List<object>>(delegate { return new List<object>(); });
@@ -89,7 +89,7 @@ public sealed class SqliteUserRepository : IUserRepository, IDisposable
             SeedRolesAndPermissions();
             // Runs on every Initialize and moves only the account named Admin, any case, from
             // Administrator to ChiefAdministrator. An Admin account on any other role is left alone.
-            Execute("UPDATE users SET role_id=" + Q("ChiefAdministrator") + ",job_title='Главный администратор системы' WHERE username='Admin' COLLATE NOCASE AND role_id=" + Q("Administrator"));
+            Execute("UPDATE users SET role_id=" + TextParameter("ChiefAdministrator") + ",job_title='Главный администратор системы' WHERE username='Admin' COLLATE NOCASE AND role_id=" + TextParameter("Administrator"));
         }
         catch
         {
@@ -118,10 +118,10 @@ public sealed class SqliteUserRepository : IUserRepository, IDisposable
         }
 
         Initialize();
-        // The order of the Q and P calls must match the order of the ? marks, because Prepare
+        // The order of the TextParameter and Parameter calls must match the order of the ? marks, because Prepare
         // binds the queued values by position. last_login_at is a literal NULL, so it takes no
         // slot.
-        Execute("INSERT INTO users (id,full_name,job_title,department,phone,email,username,role_id,status,created_at,last_login_at,password_hash,password_salt,password_iterations,last_name,first_name,middle_name,birth_date) VALUES (" + Q(user.Id) + "," + Q(user.FullName) + "," + Q(user.JobTitle) + "," + Q(user.Department) + "," + Q(user.Phone) + "," + Q(user.Email) + "," + Q(user.UserName) + "," + Q(user.RoleId) + "," + P((int)user.Status) + "," + Q(Iso(user.CreatedAt)) + ",NULL," + Q(user.PasswordHash) + "," + Q(user.PasswordSalt) + "," + P(user.PasswordIterations) + "," + Q(user.LastName) + "," + Q(user.FirstName) + "," + Q(user.MiddleName) + "," + Q(user.BirthDate.HasValue ? Iso(user.BirthDate.Value.Date) : null) + ")");
+        Execute("INSERT INTO users (id,full_name,job_title,department,phone,email,username,role_id,status,created_at,last_login_at,password_hash,password_salt,password_iterations,last_name,first_name,middle_name,birth_date) VALUES (" + TextParameter(user.Id) + "," + TextParameter(user.FullName) + "," + TextParameter(user.JobTitle) + "," + TextParameter(user.Department) + "," + TextParameter(user.Phone) + "," + TextParameter(user.Email) + "," + TextParameter(user.UserName) + "," + TextParameter(user.RoleId) + "," + Parameter((int)user.Status) + "," + TextParameter(Iso(user.CreatedAt)) + ",NULL," + TextParameter(user.PasswordHash) + "," + TextParameter(user.PasswordSalt) + "," + Parameter(user.PasswordIterations) + "," + TextParameter(user.LastName) + "," + TextParameter(user.FirstName) + "," + TextParameter(user.MiddleName) + "," + TextParameter(user.BirthDate.HasValue ? Iso(user.BirthDate.Value.Date) : null) + ")");
     }
 
     [MethodImpl(MethodImplOptions.Synchronized)]
@@ -130,7 +130,7 @@ public sealed class SqliteUserRepository : IUserRepository, IDisposable
         Initialize();
         // The name is trimmed and null becomes "", so a lookup with null simply finds no row
         // instead of throwing.
-        using (Statement statement = Prepare("SELECT id,full_name,job_title,department,phone,email,username,role_id,status,created_at,last_login_at,password_hash,password_salt,password_iterations,last_name,first_name,middle_name,birth_date FROM users WHERE username=" + Q((userName ?? "").Trim())))
+        using (Statement statement = Prepare("SELECT id,full_name,job_title,department,phone,email,username,role_id,status,created_at,last_login_at,password_hash,password_salt,password_iterations,last_name,first_name,middle_name,birth_date FROM users WHERE username=" + TextParameter((userName ?? "").Trim())))
         {
             return statement.Step() ? ReadUser(statement) : null;
         }
@@ -140,7 +140,7 @@ public sealed class SqliteUserRepository : IUserRepository, IDisposable
     public User FindById(string userId)
     {
         Initialize();
-        using (Statement statement = Prepare("SELECT id,full_name,job_title,department,phone,email,username,role_id,status,created_at,last_login_at,password_hash,password_salt,password_iterations,last_name,first_name,middle_name,birth_date FROM users WHERE id=" + Q(userId)))
+        using (Statement statement = Prepare("SELECT id,full_name,job_title,department,phone,email,username,role_id,status,created_at,last_login_at,password_hash,password_salt,password_iterations,last_name,first_name,middle_name,birth_date FROM users WHERE id=" + TextParameter(userId)))
         {
             return statement.Step() ? ReadUser(statement) : null;
         }
@@ -157,14 +157,14 @@ public sealed class SqliteUserRepository : IUserRepository, IDisposable
         Initialize();
         // The UPDATE leaves created_at and last_login_at untouched. The WHERE id value is queued
         // last, to match its position after the SET list.
-        Execute("UPDATE users SET full_name=" + Q(user.FullName) + ",job_title=" + Q(user.JobTitle) + ",department=" + Q(user.Department) + ",phone=" + Q(user.Phone) + ",email=" + Q(user.Email) + ",username=" + Q(user.UserName) + ",role_id=" + Q(user.RoleId) + ",status=" + P((int)user.Status) + ",password_hash=" + Q(user.PasswordHash) + ",password_salt=" + Q(user.PasswordSalt) + ",password_iterations=" + P(user.PasswordIterations) + ",last_name=" + Q(user.LastName) + ",first_name=" + Q(user.FirstName) + ",middle_name=" + Q(user.MiddleName) + ",birth_date=" + Q(user.BirthDate.HasValue ? Iso(user.BirthDate.Value.Date) : null) + " WHERE id=" + Q(user.Id));
+        Execute("UPDATE users SET full_name=" + TextParameter(user.FullName) + ",job_title=" + TextParameter(user.JobTitle) + ",department=" + TextParameter(user.Department) + ",phone=" + TextParameter(user.Phone) + ",email=" + TextParameter(user.Email) + ",username=" + TextParameter(user.UserName) + ",role_id=" + TextParameter(user.RoleId) + ",status=" + Parameter((int)user.Status) + ",password_hash=" + TextParameter(user.PasswordHash) + ",password_salt=" + TextParameter(user.PasswordSalt) + ",password_iterations=" + Parameter(user.PasswordIterations) + ",last_name=" + TextParameter(user.LastName) + ",first_name=" + TextParameter(user.FirstName) + ",middle_name=" + TextParameter(user.MiddleName) + ",birth_date=" + TextParameter(user.BirthDate.HasValue ? Iso(user.BirthDate.Value.Date) : null) + " WHERE id=" + TextParameter(user.Id));
     }
 
     [MethodImpl(MethodImplOptions.Synchronized)]
     public void DeleteUser(string userId)
     {
         Initialize();
-        Execute("DELETE FROM users WHERE id=" + Q(userId));
+        Execute("DELETE FROM users WHERE id=" + TextParameter(userId));
     }
 
     [MethodImpl(MethodImplOptions.Synchronized)]
@@ -186,7 +186,7 @@ public sealed class SqliteUserRepository : IUserRepository, IDisposable
     public void UpdateLastLogin(string userId, DateTime value)
     {
         Initialize();
-        Execute("UPDATE users SET last_login_at=" + Q(Iso(value)) + " WHERE id=" + Q(userId));
+        Execute("UPDATE users SET last_login_at=" + TextParameter(Iso(value)) + " WHERE id=" + TextParameter(userId));
     }
 
     [MethodImpl(MethodImplOptions.Synchronized)]
@@ -198,7 +198,7 @@ public sealed class SqliteUserRepository : IUserRepository, IDisposable
             return;
         }
         Initialize();
-        Execute("INSERT INTO audit_events (id,user_id,occurred_at,action,object_type,object_id,old_value,new_value,session_id) VALUES (" + Q(value.Id) + "," + Q(value.UserId) + "," + Q(Iso(value.OccurredAt)) + "," + Q(value.Action) + "," + Q(value.ObjectType) + "," + Q(value.ObjectId) + "," + Q(value.OldValue) + "," + Q(value.NewValue) + "," + Q(value.SessionId) + ")");
+        Execute("INSERT INTO audit_events (id,user_id,occurred_at,action,object_type,object_id,old_value,new_value,session_id) VALUES (" + TextParameter(value.Id) + "," + TextParameter(value.UserId) + "," + TextParameter(Iso(value.OccurredAt)) + "," + TextParameter(value.Action) + "," + TextParameter(value.ObjectType) + "," + TextParameter(value.ObjectId) + "," + TextParameter(value.OldValue) + "," + TextParameter(value.NewValue) + "," + TextParameter(value.SessionId) + ")");
     }
 
     /// <summary>
@@ -217,7 +217,7 @@ public sealed class SqliteUserRepository : IUserRepository, IDisposable
         };
         foreach (string permission in permissions)
         {
-            Execute("INSERT OR IGNORE INTO permissions (id,name) VALUES (" + Q(permission) + "," + Q(permission) + ")");
+            Execute("INSERT OR IGNORE INTO permissions (id,name) VALUES (" + TextParameter(permission) + "," + TextParameter(permission) + ")");
         }
 
         // ChiefAdministrator gets the full array above, which holds 15 permissions. The
@@ -232,13 +232,13 @@ public sealed class SqliteUserRepository : IUserRepository, IDisposable
 
     private void SeedRole(string id, string name, IEnumerable<string> permissions)
     {
-        Execute("INSERT OR IGNORE INTO roles (id,name) VALUES (" + Q(id) + "," + Q(name) + ")");
+        Execute("INSERT OR IGNORE INTO roles (id,name) VALUES (" + TextParameter(id) + "," + TextParameter(name) + ")");
         // Each role's links are deleted and rebuilt every time, so the lists here replace any link
         // stored earlier for these six roles.
-        Execute("DELETE FROM role_permissions WHERE role_id=" + Q(id));
+        Execute("DELETE FROM role_permissions WHERE role_id=" + TextParameter(id));
         foreach (string permission in permissions)
         {
-            Execute("INSERT OR IGNORE INTO role_permissions (role_id,permission_id) VALUES (" + Q(id) + "," + Q(permission) + ")");
+            Execute("INSERT OR IGNORE INTO role_permissions (role_id,permission_id) VALUES (" + TextParameter(id) + "," + TextParameter(permission) + ")");
         }
     }
 
@@ -315,16 +315,16 @@ public sealed class SqliteUserRepository : IUserRepository, IDisposable
     }
 
     /// <summary>
-    /// Q and P never put a value into the SQL text. They queue it and return a ? mark, so quotes in
+    /// TextParameter and Parameter never put a value into the SQL text. They queue it and return a ? mark, so quotes in
     /// input cannot change the statement.
     /// </summary>
-    private string Q(string value)
+    private string TextParameter(string value)
     {
         parameters.Value.Add(value);
         return "?";
     }
 
-    private string P(object value)
+    private string Parameter(object value)
     {
         parameters.Value.Add(value);
         return "?";
@@ -349,7 +349,7 @@ public sealed class SqliteUserRepository : IUserRepository, IDisposable
     {
         // NULL or blank text maps to null. A non-blank value that fails to parse maps to MinValue,
         // not to null.
-        return string.IsNullOrWhiteSpace(value) ? (DateTime?)null : ParseDate(value);
+        return string.IsNullOrWhiteSpace(value) ? null : ParseDate(value);
     }
 
     /// <summary>
