@@ -14,7 +14,7 @@ namespace Braverio.Sources
     public sealed class ManualProvider : IMarketDataProvider
     {
         private readonly Func<PropertySearchRequest, IList<MarketProperty>> loader;
-        public ManualProvider(Func<PropertySearchRequest, IList<MarketProperty>> source){ loader=source; IsEnabled=true; }
+        public ManualProvider(Func<PropertySearchRequest, IList<MarketProperty>> loader){ this.loader=loader; IsEnabled=true; }
         public string Name{get{return "Ручной ввод";}} public bool IsEnabled{get;set;}
         public Task<ProviderStatus> CheckStatusAsync(){ return Task.FromResult(new ProviderStatus{ProviderName=Name,State=IsEnabled?ProviderState.Ready:ProviderState.Disabled,Message=IsEnabled?"Локальные аналоги доступны":"Источник выключен",SupportsMarketSearch=IsEnabled,CheckedAt=DateTime.Now}); }
         /// <summary>
@@ -54,7 +54,7 @@ namespace Braverio.Sources
                 var parts=ParseLine(lines[i]); if(parts.Count<15)throw new InvalidDataException("Строка "+(i+1)+": ожидается 15 колонок.");
                 // Only gas is taken from the file; the other utilities keep their defaults, and
                 // the raw line is kept as the payload.
-                result.Add(new MarketProperty{Source=parts[0],SourceId=parts[1],Url=parts[2],Title=parts[3],PropertyType=parts[4],Address=parts[5],Latitude=D(parts[6]),Longitude=D(parts[7]),Area=D(parts[8]),LandAreaSotka=D(parts[9]),OfferPrice=L(parts[10]),PublishedAt=Date(parts[11]),Gas=Tri(parts[12]),Condition=parts[13],SellerType=parts[14],CollectedAt=DateTime.Now,RawPayload=lines[i]});
+                result.Add(new MarketProperty{Source=parts[0],SourceId=parts[1],Url=parts[2],Title=parts[3],PropertyType=parts[4],Address=parts[5],Latitude=ParseDouble(parts[6]),Longitude=ParseDouble(parts[7]),Area=ParseDouble(parts[8]),LandAreaSotka=ParseDouble(parts[9]),OfferPrice=ParseLong(parts[10]),PublishedAt=ParseDate(parts[11]),Gas=ParseTriState(parts[12]),Condition=parts[13],SellerType=parts[14],CollectedAt=DateTime.Now,RawPayload=lines[i]});
                 // Progress counts file lines rather than parsed offers, so blank lines make
                 // Processed run ahead of the result count.
                 if(progress!=null&&i%50==0)progress.Report(new SourceProgress{Source=Name,Processed=i,Total=lines.Length-1,Status="Импорт"});}
@@ -68,15 +68,15 @@ namespace Braverio.Sources
         /// <summary>
         /// A comma is read as a decimal point, so "12,5" gives 12.5; unparsable text becomes 0.
         /// </summary>
-        private static double D(string value){double r;return double.TryParse(value.Replace(',','.'),NumberStyles.Any,CultureInfo.InvariantCulture,out r)?r:0;}
-        private static long L(string value){long r;return long.TryParse(value,NumberStyles.Any,CultureInfo.InvariantCulture,out r)?r:0;}
+        private static double ParseDouble(string value){double r;return double.TryParse(value.Replace(',','.'),NumberStyles.Any,CultureInfo.InvariantCulture,out r)?r:0;}
+        private static long ParseLong(string value){long r;return long.TryParse(value,NumberStyles.Any,CultureInfo.InvariantCulture,out r)?r:0;}
         /// <summary>
         /// An unparsable date becomes today rather than failing the row.
         /// </summary>
-        private static DateTime Date(string value){DateTime r;return DateTime.TryParse(value,CultureInfo.InvariantCulture,DateTimeStyles.None,out r)?r:DateTime.Today;}
+        private static DateTime ParseDate(string value){DateTime r;return DateTime.TryParse(value,CultureInfo.InvariantCulture,DateTimeStyles.None,out r)?r:DateTime.Today;}
         /// <summary>
         /// "Да" or "2" mean yes, "Нет" or "1" mean no; anything else, including empty, is Unknown.
         /// </summary>
-        private static TriState Tri(string value){return value.Equals("Да",StringComparison.OrdinalIgnoreCase)||value=="2"?TriState.Yes:(value.Equals("Нет",StringComparison.OrdinalIgnoreCase)||value=="1"?TriState.No:TriState.Unknown);}
+        private static TriState ParseTriState(string value){return value.Equals("Да",StringComparison.OrdinalIgnoreCase)||value=="2"?TriState.Yes:(value.Equals("Нет",StringComparison.OrdinalIgnoreCase)||value=="1"?TriState.No:TriState.Unknown);}
     }
 }

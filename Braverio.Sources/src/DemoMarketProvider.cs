@@ -12,7 +12,7 @@ namespace Braverio.Sources
         { return Task.Factory.StartNew<IList<MarketProperty>>(() => {
             // The fixed seed makes the same subject produce the same offers on every run; any
             // change to the order of Random calls below changes every generated value.
-            var result = new List<MarketProperty>(160); var r = new Random(7421);
+            var result = new List<MarketProperty>(160); var random = new Random(7421);
             // A missing area falls back to 70 and missing land to 0, and zero land keeps every
             // offer's land area at zero.
             double area=subject.TotalArea.GetValueOrDefault(70), land=subject.Land==null?0:subject.Land.AreaSotka.GetValueOrDefault();
@@ -23,8 +23,8 @@ namespace Braverio.Sources
             // Each of the 160 offers scales the subject area by 0.65–1.45 (minimum 12) and the
             // price by a 0.78–1.26 spread; for 70 m² at 310000, a factor of 1.0 and a spread of
             // 1.0 give 21700000, rounded to the nearest 10000.
-            for (int i=0;i<160;i++) { cancellationToken.ThrowIfCancellationRequested(); double ar=Math.Max(12,area*(0.65+r.NextDouble()*0.8)), ld=land<=0?0:Math.Max(2,land*(0.55+r.NextDouble()*1.0)); double spread=0.78+r.NextDouble()*0.48;
-              result.Add(new MarketProperty{Source=i%2==0?"Тест · Авито":"Тест · ЦИАН",SourceId="DEMO-"+(100000+i),Url="",Title=(subject.PropertyType??"Объект")+" · тестовый аналог "+(i+1),PropertyType=subject.PropertyType,Address="Москва и область, направление "+((i%12)+1)+", объект "+(i+1),Latitude=lat+(r.NextDouble()-0.5)*0.34,Longitude=lon+(r.NextDouble()-0.5)*0.48,Area=Math.Round(ar,1),LandAreaSotka=Math.Round(ld,1),OfferPrice=(long)(Math.Round((ar*baseRub*spread)/10000)*10000),PublishedAt=DateTime.Today.AddDays(-r.Next(0,75)),Gas=r.NextDouble()>0.25?TriState.Yes:(r.NextDouble()>0.5?TriState.No:TriState.Unknown),Electricity=TriState.Yes,Water=r.NextDouble()>0.18?TriState.Yes:TriState.Unknown,Sewerage=r.NextDouble()>0.3?TriState.Yes:TriState.Unknown,Condition=i%4==0?"Отличное":i%4==1?"Хорошее":i%4==2?"Среднее":"Требует ремонта",SellerType=i%3==0?"Собственник":"Агентство",CollectedAt=DateTime.Now,RawPayload="{\"demo\":true}"});
+            for (int i=0;i<160;i++) { cancellationToken.ThrowIfCancellationRequested(); double offerArea=Math.Max(12,area*(0.65+random.NextDouble()*0.8)), offerLand=land<=0?0:Math.Max(2,land*(0.55+random.NextDouble()*1.0)); double spread=0.78+random.NextDouble()*0.48;
+              result.Add(new MarketProperty{Source=i%2==0?"Тест · Авито":"Тест · ЦИАН",SourceId="DEMO-"+(100000+i),Url="",Title=(subject.PropertyType??"Объект")+" · тестовый аналог "+(i+1),PropertyType=subject.PropertyType,Address="Москва и область, направление "+((i%12)+1)+", объект "+(i+1),Latitude=lat+(random.NextDouble()-0.5)*0.34,Longitude=lon+(random.NextDouble()-0.5)*0.48,Area=Math.Round(offerArea,1),LandAreaSotka=Math.Round(offerLand,1),OfferPrice=(long)(Math.Round((offerArea*baseRub*spread)/10000)*10000),PublishedAt=DateTime.Today.AddDays(-random.Next(0,75)),Gas=random.NextDouble()>0.25?TriState.Yes:(random.NextDouble()>0.5?TriState.No:TriState.Unknown),Electricity=TriState.Yes,Water=random.NextDouble()>0.18?TriState.Yes:TriState.Unknown,Sewerage=random.NextDouble()>0.3?TriState.Yes:TriState.Unknown,Condition=i%4==0?"Отличное":i%4==1?"Хорошее":i%4==2?"Среднее":"Требует ремонта",SellerType=i%3==0?"Собственник":"Агентство",CollectedAt=DateTime.Now,RawPayload="{\"demo\":true}"});
               // Progress is reported every eighth offer (after 1, 9, 17 …), so the final report
               // below is what reaches 160.
               if (i%8==0 && progress!=null) progress.Report(new SourceProgress{Source=Name,Processed=i+1,Total=160,Status="Получение тестовых предложений"}); }
