@@ -93,8 +93,8 @@ public static class EmployeeEffectivenessCalculator
             OverdueCases = overdue,
             ActiveCases = active.Count,
             CompletedCases = completed,
-            RevisionReturns = hasEventHistory ? revisionReturns : (int?)null,
-            OnTimePercent = deadlineSamples == 0 ? (double?)null : onTime * 100d / deadlineSamples,
+            RevisionReturns = hasEventHistory ? revisionReturns : null,
+            OnTimePercent = deadlineSamples == 0 ? null : onTime * 100d / deadlineSamples,
             DeadlineSampleSize = deadlineSamples,
             CycleSampleSize = cycleTimes.Count,
             AverageCycleTime = Average(cycleTimes),
@@ -162,7 +162,7 @@ public static class EmployeeEffectivenessCalculator
         WorkflowEvent accepted = (events ?? Enumerable.Empty<WorkflowEvent>()).Where(IsAcceptance)
             .OrderBy(x => x.OccurredAt)
             .FirstOrDefault();
-        return accepted == null ? (DateTime?)null : accepted.OccurredAt;
+        return accepted == null ? null : accepted.OccurredAt;
     }
 
     /// <summary>
