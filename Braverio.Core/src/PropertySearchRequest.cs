@@ -45,10 +45,10 @@ namespace Braverio.Core
                 RadiusKm = 3,
                 PropertyType = assessment.PropertyType,
                 DealType = string.IsNullOrWhiteSpace(assessment.DealType) ? "Продажа" : assessment.DealType,
-                MinimumArea = area > 0 ? area * 0.75 : (double?)null,
-                MaximumArea = area > 0 ? area * 1.25 : (double?)null,
-                MinimumLandArea = landArea > 0 ? landArea * 0.65 : (double?)null,
-                MaximumLandArea = landArea > 0 ? landArea * 1.40 : (double?)null,
+                MinimumArea = area > 0 ? area * 0.75 : null,
+                MaximumArea = area > 0 ? area * 1.25 : null,
+                MinimumLandArea = landArea > 0 ? landArea * 0.65 : null,
+                MaximumLandArea = landArea > 0 ? landArea * 1.40 : null,
                 GasPreference = assessment.Land == null ? TriState.Unknown : assessment.Land.Gas
             };
         }

@@ -111,7 +111,7 @@ namespace Braverio.Core
         /// Either argument may be null; every item that depends on it then counts as missing rather
         /// than throwing.
         /// </summary>
-        public static CardCompletenessResult Check(ValuationCase value, Braverio.Core.Assessment assessment)
+        public static CardCompletenessResult Check(ValuationCase value, Assessment assessment)
         {
             var result = new CardCompletenessResult();
             // Must equal the number of Need calls below; if they differ, Percent is wrong and
