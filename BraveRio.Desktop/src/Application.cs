@@ -257,16 +257,16 @@ public partial class App : Application
                 // exists, which fails the run.
                 if (identity.RequiresInitialAdministrator)
                 {
-                    var defaultCredentialAccepted = false;
+                    var defaultCredentialRejected = false;
                     try
                     {
                         identity.SignIn("admin", "admin");
                     }
                     catch (UnauthorizedAccessException)
                     {
-                        defaultCredentialAccepted = true;
+                        defaultCredentialRejected = true;
                     }
-                    if (!defaultCredentialAccepted)
+                    if (!defaultCredentialRejected)
                         throw new InvalidOperationException("Обнаружены недопустимые стандартные учётные данные.");
                     // The initial administrator created here is the account every later check acts
                     // as. The sign-in below depends on this exact user name and password.

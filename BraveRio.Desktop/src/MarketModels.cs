@@ -27,7 +27,7 @@ internal sealed class MarketListingViewModel : ViewModelBase
     private readonly NativeWorkspaceViewModel owner;
     private bool isCompared;
 
-    public MarketListingViewModel(NativeWorkspaceViewModel parent, MarketProperty property, bool live, bool sharedCache, double medianSquare)
+    public MarketListingViewModel(NativeWorkspaceViewModel parent, MarketProperty property, bool live, bool sharedCache, double medianPricePerSquareMeter)
     {
         owner = parent;
         Property = property;
@@ -35,7 +35,7 @@ internal sealed class MarketListingViewModel : ViewModelBase
         IsSharedCache = sharedCache;
         // Percent difference from the median. For a median of 100000 and a price of 112000 the
         // result is +12.0 %. It is 0 when either value is not positive.
-        DeviationPercent = medianSquare <= 0 || property.PricePerSquareMeter <= 0 ? 0 : (property.PricePerSquareMeter - medianSquare) * 100.0 / medianSquare;
+        DeviationPercent = medianPricePerSquareMeter <= 0 || property.PricePerSquareMeter <= 0 ? 0 : (property.PricePerSquareMeter - medianPricePerSquareMeter) * 100.0 / medianPricePerSquareMeter;
     }
 
     public MarketProperty Property { get; }

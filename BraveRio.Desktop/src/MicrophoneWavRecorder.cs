@@ -368,7 +368,7 @@ internal sealed class MicrophoneWavRecorder : IDisposable
         var size = stream.Size;
         // An empty stream means nothing was recorded. The 8 MiB cap keeps the uint and int casts
         // below in range; at 16 kHz, mono, 16-bit (32,000 bytes/s), 15 seconds is about 480 KB.
-        if (size == 0 || size > 8UL * 1024 * 1024)
+        if (size == 0 || size > AssistantTranscriptionProtocol.MaximumAudioBytes)
         {
             throw new ArgumentException("Запись пуста или превышает допустимый размер.");
         }

@@ -32,10 +32,10 @@ internal sealed class RelayCommand : ICommand
     private readonly Action<object?> execute;
     private readonly Predicate<object?>? canExecute;
 
-    public RelayCommand(Action<object?> action, Predicate<object?>? can = null)
+    public RelayCommand(Action<object?> execute, Predicate<object?>? canExecute = null)
     {
-        this.execute = action;
-        this.canExecute = can;
+        this.execute = execute;
+        this.canExecute = canExecute;
     }
 
     public bool CanExecute(object? parameter) => canExecute == null || canExecute(parameter);

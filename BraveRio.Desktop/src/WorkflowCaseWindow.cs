@@ -25,7 +25,7 @@ internal sealed class WorkflowCaseWindow : Window
     readonly bool canReview;
     readonly bool canAssign;
     readonly IList<User> appraisers;
-    ValuationCase value;
+    ValuationCase valuationCase;
     Assessment assessment;
     readonly TextBlock title=new(), completeness=new();
     readonly TextBox customer=new(), phone=new(), email=new(), review=new(){AcceptsReturn=true,MinHeight=74,TextWrapping=TextWrapping.Wrap};
@@ -68,8 +68,8 @@ internal sealed class WorkflowCaseWindow : Window
     /// Load order matters: the case is read first and the assessment from its AssessmentId; on a
     /// missing case the method returns early and the fields keep their previous contents.
     /// </summary>
-    void Reload(){value=workflow.Get(caseId);assessment=value==null?null:repository.Get(value.AssessmentId);if(value==null)return;title.Text=value.Number+" · "+WorkflowLabels.Russian(value.Status)+" · редакция "+value.RevisionNumber;customer.Text=value.CustomerName??"";phone.Text=value.CustomerPhone??"";email.Text=value.CustomerEmail??"";review.Text=value.ReviewComment??"";source.SelectedItem=value.Source;if(source.SelectedIndex<0)source.Text=value.Source;appraiser.SelectedValue=value.AssignedTo;dueDate.SelectedDate=value.DueDate;var c=workflow.CheckCompleteness(value);var acceptance=value.AcceptedAt.HasValue?" · принято "+value.AcceptedAt.Value.ToString("dd.MM.yyyy HH:mm"):value.AssignedAt.HasValue?" · назначено "+value.AssignedAt.Value.ToString("dd.MM.yyyy HH:mm"):"";completeness.Text="Готовность: "+c.Percent+"% · "+c.Summary+acceptance+(value.IsSigned?" · подписано":"");var closed=value.Status==ValuationWorkflowStatus.Completed||value.IsSigned||value.Status==ValuationWorkflowStatus.Archived;appraiser.IsEnabled=canAssign&&!closed;dueDate.IsEnabled=canAssign&&!closed;assignButton.Visibility=canAssign&&!closed?Visibility.Visible:Visibility.Collapsed;acceptButton.Visibility=value.Status==ValuationWorkflowStatus.Assigned&&string.Equals(value.AssignedTo,actorId,StringComparison.OrdinalIgnoreCase)?Visibility.Visible:Visibility.Collapsed;documents.ItemsSource=value.Documents.ToList();events.ItemsSource=value.Events.ToList();}
-    void Save(object sender,RoutedEventArgs e){value.CustomerName=customer.Text.Trim();value.CustomerPhone=phone.Text.Trim();value.CustomerEmail=email.Text.Trim();value.Source=source.Text.Trim();value.ReviewComment=review.Text.Trim();workflow.Save(value,actorId,actorName,"Карточка обновлена","Контактные данные и источник сохранены");Reload();}
+    void Reload(){valuationCase=workflow.Get(caseId);assessment=valuationCase==null?null:repository.Get(valuationCase.AssessmentId);if(valuationCase==null)return;title.Text=valuationCase.Number+" · "+WorkflowLabels.Russian(valuationCase.Status)+" · редакция "+valuationCase.RevisionNumber;customer.Text=valuationCase.CustomerName??"";phone.Text=valuationCase.CustomerPhone??"";email.Text=valuationCase.CustomerEmail??"";review.Text=valuationCase.ReviewComment??"";source.SelectedItem=valuationCase.Source;if(source.SelectedIndex<0)source.Text=valuationCase.Source;appraiser.SelectedValue=valuationCase.AssignedTo;dueDate.SelectedDate=valuationCase.DueDate;var c=workflow.CheckCompleteness(valuationCase);var acceptance=valuationCase.AcceptedAt.HasValue?" · принято "+valuationCase.AcceptedAt.Value.ToString("dd.MM.yyyy HH:mm"):valuationCase.AssignedAt.HasValue?" · назначено "+valuationCase.AssignedAt.Value.ToString("dd.MM.yyyy HH:mm"):"";completeness.Text="Готовность: "+c.Percent+"% · "+c.Summary+acceptance+(valuationCase.IsSigned?" · подписано":"");var closed=valuationCase.Status==ValuationWorkflowStatus.Completed||valuationCase.IsSigned||valuationCase.Status==ValuationWorkflowStatus.Archived;appraiser.IsEnabled=canAssign&&!closed;dueDate.IsEnabled=canAssign&&!closed;assignButton.Visibility=canAssign&&!closed?Visibility.Visible:Visibility.Collapsed;acceptButton.Visibility=valuationCase.Status==ValuationWorkflowStatus.Assigned&&string.Equals(valuationCase.AssignedTo,actorId,StringComparison.OrdinalIgnoreCase)?Visibility.Visible:Visibility.Collapsed;documents.ItemsSource=valuationCase.Documents.ToList();events.ItemsSource=valuationCase.Events.ToList();}
+    void Save(object sender,RoutedEventArgs e){valuationCase.CustomerName=customer.Text.Trim();valuationCase.CustomerPhone=phone.Text.Trim();valuationCase.CustomerEmail=email.Text.Trim();valuationCase.Source=source.Text.Trim();valuationCase.ReviewComment=review.Text.Trim();workflow.Save(valuationCase,actorId,actorName,"Карточка обновлена","Контактные данные и источник сохранены");Reload();}
     async void Assign(object sender,RoutedEventArgs e)
     {
         if(!canAssign){AppDialogWindow.ShowMessage(this,"Недостаточно прав","Передавать заявки оценщикам может администратор или руководитель.",AppDialogKind.Warning);return;}
@@ -77,12 +77,12 @@ internal sealed class WorkflowCaseWindow : Window
         if(executor==null||!dueDate.SelectedDate.HasValue){AppDialogWindow.ShowMessage(this,"Не заполнено назначение","Выберите оценщика и укажите срок выполнения.",AppDialogKind.Warning);return;}
         // The edited contacts are copied into the case before Assign so the assignment persists
         // them too, without a separate Save.
-        try{value.CustomerName=customer.Text.Trim();value.CustomerPhone=phone.Text.Trim();value.CustomerEmail=email.Text.Trim();value.Source=source.Text.Trim();value.ReviewComment=review.Text.Trim();workflow.Assign(value,executor.Id,executor.FullName,dueDate.SelectedDate.Value,actorId,actorName);Reload();var sync=await SynchronizeIfConnectedAsync();AppDialogWindow.ShowMessage(this,"Заявка передана",executor.FullName+" получит задачу со сроком "+dueDate.SelectedDate.Value.ToString("dd.MM.yyyy")+"."+sync,AppDialogKind.Success);}
+        try{valuationCase.CustomerName=customer.Text.Trim();valuationCase.CustomerPhone=phone.Text.Trim();valuationCase.CustomerEmail=email.Text.Trim();valuationCase.Source=source.Text.Trim();valuationCase.ReviewComment=review.Text.Trim();workflow.Assign(valuationCase,executor.Id,executor.FullName,dueDate.SelectedDate.Value,actorId,actorName);Reload();var sync=await SynchronizeIfConnectedAsync();AppDialogWindow.ShowMessage(this,"Заявка передана",executor.FullName+" получит задачу со сроком "+dueDate.SelectedDate.Value.ToString("dd.MM.yyyy")+"."+sync,AppDialogKind.Success);}
         catch(Exception exception){AppDialogWindow.ShowMessage(this,"Не удалось передать заявку",exception.Message,AppDialogKind.Warning);}
     }
     async void Accept(object sender,RoutedEventArgs e)
     {
-        try{workflow.Accept(value,actorId,actorName);Reload();var sync=await SynchronizeIfConnectedAsync();AppDialogWindow.ShowMessage(this,"Заявка принята в работу","Дата и время начала цикла зафиксированы."+sync,AppDialogKind.Success);}
+        try{workflow.Accept(valuationCase,actorId,actorName);Reload();var sync=await SynchronizeIfConnectedAsync();AppDialogWindow.ShowMessage(this,"Заявка принята в работу","Дата и время начала цикла зафиксированы."+sync,AppDialogKind.Success);}
         catch(Exception exception){AppDialogWindow.ShowMessage(this,"Не удалось принять заявку",exception.Message,AppDialogKind.Warning);}
     }
     async Task<string> SynchronizeIfConnectedAsync()
@@ -104,35 +104,35 @@ internal sealed class WorkflowCaseWindow : Window
     /// Check and SendReview save the card first so completeness is judged on what is on screen, not
     /// on the last stored state.
     /// </summary>
-    void Check(object sender,RoutedEventArgs e){Save(null,null);var result=workflow.CheckCompleteness(value);AppDialogWindow.ShowMessage(this,result.IsComplete?"Карточка заполнена":"Карточка заполнена не полностью",result.Summary,result.IsComplete?AppDialogKind.Success:AppDialogKind.Warning);}
+    void Check(object sender,RoutedEventArgs e){Save(null,null);var result=workflow.CheckCompleteness(valuationCase);AppDialogWindow.ShowMessage(this,result.IsComplete?"Карточка заполнена":"Карточка заполнена не полностью",result.Summary,result.IsComplete?AppDialogKind.Success:AppDialogKind.Warning);}
     /// <summary>
     /// Only InvalidOperationException is shown as a message; other exceptions propagate out of the
     /// handler.
     /// </summary>
-    void SendReview(object sender,RoutedEventArgs e){Save(null,null);try{workflow.SendForReview(value,actorId,actorName);Reload();}catch(InvalidOperationException ex){AppDialogWindow.ShowMessage(this,"Нельзя передать на проверку",ex.Message,AppDialogKind.Warning);}}
+    void SendReview(object sender,RoutedEventArgs e){Save(null,null);try{workflow.SendForReview(valuationCase,actorId,actorName);Reload();}catch(InvalidOperationException ex){AppDialogWindow.ShowMessage(this,"Нельзя передать на проверку",ex.Message,AppDialogKind.Warning);}}
     /// <summary>
     /// Approve trims the comment, while ReturnRevision passes it untrimmed.
     /// </summary>
-    void Approve(object sender,RoutedEventArgs e){if(!canReview){AppDialogWindow.ShowMessage(this,"Недостаточно прав","Утверждение доступно руководителю или администратору.",AppDialogKind.Warning);return;}workflow.Approve(value,actorId,actorName,review.Text.Trim());Reload();}
-    void ReturnRevision(object sender,RoutedEventArgs e){if(!canReview){AppDialogWindow.ShowMessage(this,"Недостаточно прав","Возврат доступен руководителю или администратору.",AppDialogKind.Warning);return;}workflow.ReturnForRevision(value,actorId,actorName,review.Text);Reload();}
+    void Approve(object sender,RoutedEventArgs e){if(!canReview){AppDialogWindow.ShowMessage(this,"Недостаточно прав","Утверждение доступно руководителю или администратору.",AppDialogKind.Warning);return;}workflow.Approve(valuationCase,actorId,actorName,review.Text.Trim());Reload();}
+    void ReturnRevision(object sender,RoutedEventArgs e){if(!canReview){AppDialogWindow.ShowMessage(this,"Недостаточно прав","Возврат доступен руководителю или администратору.",AppDialogKind.Warning);return;}workflow.ReturnForRevision(valuationCase,actorId,actorName,review.Text);Reload();}
     void GenerateReport(object sender,RoutedEventArgs e)
     {
         var directory=Braverio.Infrastructure.BraverioConfiguration.Current.Paths.ReportsDirectory;Directory.CreateDirectory(directory);
         // The file name includes the revision number, so each revision gets its own PDF and
         // regenerating the same revision overwrites it.
-        var file=Path.Combine(directory,Safe(value.Number)+"_редакция-"+value.RevisionNumber+".pdf");
-        new AssessmentPdfReportService().Generate(assessment,repository.GetLatestValuationResult(value.AssessmentId),value,actorName,file);
-        value.ReportPath=file;workflow.Save(value,actorId,actorName,"Сформирован стандартизированный отчёт",Path.GetFileName(file));Reload();
+        var file=Path.Combine(directory,Safe(valuationCase.Number)+"_редакция-"+valuationCase.RevisionNumber+".pdf");
+        new AssessmentPdfReportService().Generate(assessment,repository.GetLatestValuationResult(valuationCase.AssessmentId),valuationCase,actorName,file);
+        valuationCase.ReportPath=file;workflow.Save(valuationCase,actorId,actorName,"Сформирован стандартизированный отчёт",Path.GetFileName(file));Reload();
         // Failure to open the viewer is ignored; the report is already written and recorded.
         try{Process.Start(new ProcessStartInfo(file){UseShellExecute=true});}catch{}
     }
-    void Complete(object sender,RoutedEventArgs e){try{workflow.Complete(value,actorId,actorName);Reload();}catch(InvalidOperationException ex){AppDialogWindow.ShowMessage(this,"Заявка не утверждена",ex.Message,AppDialogKind.Warning);}}
+    void Complete(object sender,RoutedEventArgs e){try{workflow.Complete(valuationCase,actorId,actorName);Reload();}catch(InvalidOperationException ex){AppDialogWindow.ShowMessage(this,"Заявка не утверждена",ex.Message,AppDialogKind.Warning);}}
     void AddDocuments(object sender,RoutedEventArgs e)
     {
         var dialog=new OpenFileDialog{Multiselect=true,Filter="Документы и изображения|*.pdf;*.jpg;*.jpeg;*.png;*.tif;*.tiff;*.doc;*.docx|Все файлы|*.*"};if(dialog.ShowDialog(this)!=true)return;
         // Files are stored beside the database in a per-case folder, so StoredPath points into
         // that folder, not at the user's original file.
-        var folder=Path.Combine(Path.GetDirectoryName(repository.DatabasePath),"case-files",value.Id);Directory.CreateDirectory(folder);
+        var folder=Path.Combine(Path.GetDirectoryName(repository.DatabasePath),"case-files",valuationCase.Id);Directory.CreateDirectory(folder);
         // Non-image files take the kind chosen beside the button.
         foreach(string source in dialog.FileNames)
         {
@@ -140,7 +140,7 @@ internal sealed class WorkflowCaseWindow : Window
             // as a photo; the file is copied before the record is added, so a failed AddDocument
             // leaves the copied file on disk.
             string target=Unique(folder,Path.GetFileName(source));File.Copy(source,target,false);var info=new FileInfo(target);string[] images=[".jpg",".jpeg",".png",".tif",".tiff"];bool photo=images.Contains(info.Extension.ToLowerInvariant());
-            workflow.AddDocument(new CaseDocument{ValuationCaseId=value.Id,Kind=photo?CaseDocumentKind.PhotoExterior:(CaseDocumentKind)kind.SelectedItem,FileName=info.Name,StoredPath=target,SizeBytes=info.Length,AddedBy=actorId,IsPhoto=photo},actorId,actorName);
+            workflow.AddDocument(new CaseDocument{ValuationCaseId=valuationCase.Id,Kind=photo?CaseDocumentKind.PhotoExterior:(CaseDocumentKind)kind.SelectedItem,FileName=info.Name,StoredPath=target,SizeBytes=info.Length,AddedBy=actorId,IsPhoto=photo},actorId,actorName);
         }
         Reload();
     }
